@@ -105,7 +105,7 @@ namespace Daybreak.IPC
             // Drains every pending reply before returning, so one poll can enqueue several
             // messages.
             while ((incomingReply = OafIpcPlugin.GetReply(out var messageBuffer, out var connectionCloseCode))
-                   != OafIpcPlugin.ReplyType.NoReply)
+                   != OafIpcPlugin.ReplyType.Empty)
                 switch (incomingReply)
                 {
                     case OafIpcPlugin.ReplyType.Message:

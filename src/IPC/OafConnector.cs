@@ -5,7 +5,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using Daybreak.Configuration;
 using Daybreak.Core;
 
 #endregion

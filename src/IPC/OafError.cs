@@ -5,6 +5,13 @@ namespace Daybreak.IPC
 {
     public class OafError
     {
+        public enum Code
+        {
+            Unknown = 0,
+            Platform_Oops = 1,
+            OAF_ResponseParseFailed = 2
+        }
+
         public int ErrorCode;
         public string Title;
         public string Description;
@@ -44,7 +51,7 @@ namespace Daybreak.IPC
         
         public override string ToString()
         {
-            return $"<Error: {Title}, {Title}, {Title}>";
+            return $"<Error: {Title}, {Description}, {ErrorCode}>";
         }
 
         /// <summary>

@@ -9,7 +9,6 @@ using System.DirectoryServices.AccountManagement;
 using System.Management;
 using System.Net.NetworkInformation;
 using System.Threading.Tasks;
-using Daybreak.SELDEREXLibraryService.Libraries;
 
 namespace Daybreak.Net
 {

@@ -1,0 +1,9 @@
+using System;
+
+namespace Daybreak.Core
+{
+    public static class Dacl
+    {
+        public static void AddQueryLimitedInformationPerm() => throw new NotImplementedException();
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Daybreak.Stubs.Store
+{
+    public static class Signer
+    {
+        public static int Run(string[] args) => throw new NotImplementedException();
+    }
+}

@@ -3,7 +3,7 @@ using Daybreak.Library.Models;
 
 namespace Daybreak.SELDEREXLibraryService.Packages
 {
-    public static class PackageOperation
+    public static partial class PackageOperation
     {
         public static Error InstallZipPackage(IntPtr transaction, ZipManifest manifest, string contentsDir, string installDir) =>
             throw new NotImplementedException();
@@ -21,14 +21,5 @@ namespace Daybreak.SELDEREXLibraryService.Packages
 
         public static void DeleteStaleFiles(IntPtr transaction, CommonManifest manifest, CommonManifest installedManifest, string installDir) =>
             throw new NotImplementedException();
-
-        public static Error InstallChunkedPackage(string canonicalName, CommonManifest installedManifest,
-            ChunkedPackageInstaller installer, string stagingDir, string installDir, string tempDir,
-            ChunkedProgressUpdater updater, IChunkDownloader chunkDownloader, OafCancellationHandler cancellationHandler,
-            IntPtr? transaction, bool inPlace) => throw new NotImplementedException();
-
-        public static Error FinishChunkedPackageInstall(ChunkedPackageInstaller installer, CommonManifest installedManifest,
-            string stagingDir, string installDir, string hotSwapDir, ChunkedProgressUpdater updater,
-            Func<IntPtr, Error> finishInstall, IntPtr transaction, bool inPlace) => throw new NotImplementedException();
     }
 }

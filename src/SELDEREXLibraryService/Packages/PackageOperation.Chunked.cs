@@ -1,4 +1,5 @@
 using System;
+using Daybreak.Library.Models;
 
 namespace Daybreak.SELDEREXLibraryService.Packages
 {

@@ -1,4 +1,7 @@
 using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
 
 namespace Daybreak.Core
 {
@@ -11,7 +14,46 @@ namespace Daybreak.Core
             }
         }
 
-        public static void Unzip(IntPtr? transaction, string zipPath, string destinationDirectory, Action<long, long> progress) =>
-            throw new NotImplementedException();
+        /// <summary>
+        /// Extracts every entry below destinationDirectory, entries named with '/' or '\'. Progress
+        /// is reported in uncompressed bytes.
+        /// </summary>
+        public static void Unzip(IntPtr? transaction, string zipPath, string destinationDirectory, Action<long, long> progress)
+        {
+            try
+            {
+                using (var archive = ZipFile.OpenRead(zipPath))
+                {
+                    var total = archive.Entries.Sum(entry => entry.Length);
+                    long done = 0;
+                    foreach (var entry in archive.Entries)
+                    {
+                        var name = entry.FullName.Replace('/', '\\');
+                        var path = Path.Combine(destinationDirectory, name);
+                        if (name.EndsWith("\\"))
+                        {
+                            Io.RecursivelyCreateDirectory(transaction, path);
+                            continue;
+                        }
+
+                        Io.RecursivelyCreateDirectory(transaction, Io.GetDirectoryName(path));
+                        using (var input = entry.Open())
+                        using (var output = new FileStream(
+                            Io.CreateFile(transaction, path, Io.AccessRight.GenericWrite, Io.FileShareMode.Read,
+                                Io.FileCreationDisposition.CreateAlways, Io.FileAttribute.Normal), FileAccess.Write))
+                        {
+                            input.CopyTo(output);
+                        }
+
+                        done += entry.Length;
+                        progress?.Invoke(done, total);
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                throw new ZipException($"Unable to extract '{zipPath}' to '{destinationDirectory}'.", e);
+            }
+        }
     }
 }

@@ -264,7 +264,8 @@ namespace Daybreak.Core
             Wrap($"writing image '{path}'", () =>
             {
                 ClearDestination(transaction, path);
-                bitmap.Save(path, format);
+                using (var stream = new FileStream(path, FileMode.CreateNew, FileAccess.Write))
+                    bitmap.Save(stream, format);
             });
 
         private static void Wrap(string what, Action action) => Wrap<object>(what, () =>

@@ -23,7 +23,7 @@ namespace Daybreak.Core
         {
             try
             {
-                using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
+                using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 using (var sha = SHA256.Create())
                 {
                     var buffer = new byte[1 << 20];

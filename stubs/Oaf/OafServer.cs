@@ -24,6 +24,7 @@ namespace Daybreak.Stubs.Oaf
         private readonly List<JObject> _requests = new List<JObject>();
         private readonly List<Socket> _clients = new List<Socket>();
         private Socket _listener;
+        private Action<Socket> _onNextChunkRequest;
 
         public OafServer(string socketPath, string cdnDir, string downloadsDir)
         {
@@ -56,38 +57,39 @@ namespace Daybreak.Stubs.Oaf
         public void Stop()
         {
             _listener.Close();
-            DropConnection();
+            lock (_clients)
+            {
+                _clients.ToList().ForEach(Close);
+            }
             File.Delete(_socketPath);
         }
 
+        /// <summary>
+        /// Closes the service's connection; with no service connected, closes the connection of
+        /// the next chunk request instead of serving it.
+        /// </summary>
         public void DropConnection()
         {
             lock (_clients)
             {
-                foreach (var client in _clients)
-                {
-                    lock (client)
-                    {
-                        try
-                        {
-                            client.Shutdown(SocketShutdown.Both);
-                        }
-                        catch (SocketException)
-                        {
-                        }
-                        client.Close();
-                    }
-                }
-                _clients.Clear();
+                if (_clients.Count == 0)
+                    _onNextChunkRequest = Close;
+                _clients.ToList().ForEach(Close);
             }
         }
 
+        /// <summary>
+        /// Pushes LIBRARIAN_CANCELLATION_REQUESTED to the service; with no service connected, pushes
+        /// it ahead of the next chunk request's segments.
+        /// </summary>
         public void PushCancellation(string reason)
         {
+            var push = Message("PUSH", "LIBRARIAN_CANCELLATION_REQUESTED", new JObject { ["reason"] = reason }, "");
             lock (_clients)
             {
-                foreach (var client in _clients)
-                    Send(client, Message("PUSH", "LIBRARIAN_CANCELLATION_REQUESTED", new JObject { ["reason"] = reason }, ""));
+                if (_clients.Count == 0)
+                    _onNextChunkRequest = client => Send(client, push);
+                _clients.ForEach(client => Send(client, push));
             }
         }
 
@@ -152,9 +154,7 @@ namespace Daybreak.Stubs.Oaf
             catch (Exception e) when (e is SocketException || e is ObjectDisposedException)
             {
             }
-            lock (_clients)
-                _clients.Remove(client);
-            client.Close();
+            Close(client);
         }
 
         private void Handle(Socket client, JObject request)
@@ -171,6 +171,12 @@ namespace Daybreak.Stubs.Oaf
 
             if (name == "/package/request_package_chunks")
             {
+                Interlocked.Exchange(ref _onNextChunkRequest, null)?.Invoke(client);
+                lock (_clients)
+                {
+                    if (!_clients.Contains(client))
+                        return;
+                }
                 Directory.CreateDirectory(_downloadsDir);
                 foreach (var package in ((JObject) request["requestData"]["chunks"]).Properties())
                 {
@@ -208,6 +214,23 @@ namespace Daybreak.Stubs.Oaf
                 ["sequenceId"] = sequenceId,
                 ["timestamp"] = DateTime.UtcNow.ToString("o")
             };
+        }
+
+        private void Close(Socket client)
+        {
+            lock (client)
+            {
+                try
+                {
+                    client.Shutdown(SocketShutdown.Both);
+                }
+                catch (Exception e) when (e is SocketException || e is ObjectDisposedException)
+                {
+                }
+                client.Close();
+            }
+            lock (_clients)
+                _clients.Remove(client);
         }
 
         private static void Send(Socket client, JObject message)

@@ -1,6 +1,7 @@
 // Stand-in for the OAF helper process: serves the library service's IPC requests on the Unix
-// socket OAF_IPC_SOCKET, downloads segments from a CDN folder, and pushes a cancellation for each
-// typed line "cancel <reason>".
+// socket OAF_IPC_SOCKET and downloads segments from a CDN folder. A typed line "cancel <reason>"
+// pushes a cancellation and "drop" closes the connection; typed while no service is connected,
+// either waits for the service's next chunk request.
 using System;
 using System.Threading;
 
@@ -30,6 +31,8 @@ namespace Daybreak.Stubs.Oaf
             {
                 if (line.StartsWith("cancel", StringComparison.Ordinal))
                     server.PushCancellation(line.Substring("cancel".Length).Trim());
+                else if (line.Trim() == "drop")
+                    server.DropConnection();
             }
             Thread.Sleep(Timeout.Infinite);
             return 0;

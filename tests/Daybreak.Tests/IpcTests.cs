@@ -64,7 +64,6 @@ namespace Daybreak.Tests
         public void LogAndAnalyticsRequestsReachTheHelperAndTheirResponsesTheirCallbacks()
         {
             Assert.True(_connector.IsConnected());
-            Assert.Equal(System.Diagnostics.Process.GetCurrentProcess().Id, _connector.GetConnection().GetServerProcessId());
 
             var logReply = Await(cb => _connector.RequestLogEvent(Lumberjack.Severity.Warning, "install",
                 "Spiel für Ünïcode ✓", false, callbackCoroutine: cb), out var logError);

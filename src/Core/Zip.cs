@@ -38,9 +38,9 @@ namespace Daybreak.Core
 
                         Io.RecursivelyCreateDirectory(transaction, Io.GetDirectoryName(path));
                         using (var input = entry.Open())
-                        using (var output = new FileStream(
-                            Io.CreateFile(transaction, path, Io.AccessRight.GenericWrite, Io.FileShareMode.Read,
-                                Io.FileCreationDisposition.CreateAlways, Io.FileAttribute.Normal), FileAccess.Write))
+                        using (var handle = Io.CreateFile(transaction, path, Io.AccessRight.GenericWrite, Io.FileShareMode.Read,
+                            Io.FileCreationDisposition.CreateAlways, Io.FileAttribute.Normal))
+                        using (var output = new FileStream(handle, FileAccess.Write))
                         {
                             input.CopyTo(output);
                         }

@@ -8,7 +8,7 @@ namespace Daybreak.Stubs.Store
     {
         private const string Usage =
             "usage: Store.exe sign <file>\n" +
-            "       Store.exe make-zip ...\n" +
+            "       Store.exe make-zip <folder> <package.zip> <canonicalName> <CoreApp|AppDlc|AssetBundle> <version> <versionCode> <thirdParty> [launchFile]\n" +
             "       Store.exe make-chunked ...";
 
         public static int Main(string[] args)

@@ -27,9 +27,7 @@ namespace Daybreak.SELDEREXLibraryService.Packages
             {
                 foreach (var file in manifest.FileNames)
                 {
-                    var target = Path.Combine(installDir, file);
-                    Io.RecursivelyCreateDirectory(transaction, Io.GetDirectoryName(target));
-                    Io.InstallTrustedFile(transaction, Path.Combine(contentsDir, file), target);
+                    Io.InstallTrustedFile(transaction, Path.Combine(contentsDir, file), Path.Combine(installDir, file));
                 }
             }
             catch (Io.IoException ioe)
@@ -57,9 +55,7 @@ namespace Daybreak.SELDEREXLibraryService.Packages
                         continue;
                     }
 
-                    var target = Path.Combine(hotSwapDir, file);
-                    Io.RecursivelyCreateDirectory(transaction, Io.GetDirectoryName(target));
-                    Io.InstallTrustedFile(transaction, path, target);
+                    Io.InstallTrustedFile(transaction, path, Path.Combine(hotSwapDir, file));
                 }
             }
             catch (Io.IoException ioe)

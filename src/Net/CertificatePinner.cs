@@ -87,8 +87,8 @@ namespace Daybreak.Net
         }
 
         /// <summary>
-        /// Chain elements run leaf first, so they are reversed to start at the root; a pin must
-        /// then equal the first entries in that order.
+        /// Chain elements run leaf first, as the pins do; a pin must equal the first entries of the
+        /// chain in that order.
         /// </summary>
         private static bool ValidateCertificateChain(X509Chain chain, string[][] trustedChains)
         {
@@ -97,13 +97,12 @@ namespace Daybreak.Net
             var chain_sha1s = chain.ChainElements
                 .Cast<X509ChainElement>()
                 .Select(elt => ComputeCertificateHash(elt.Certificate))
-                .Reverse()
                 .ToList();
 
             foreach (var elt in trustedChains)
             {
-                // Pins are compared from the root end, so a two-entry leaf/ICA pin matches only a
-                // chain whose first two hashes after reversal are exactly those.
+                // Pins are compared from the leaf end, so a two-entry leaf/ICA pin matches only a
+                // chain whose first two hashes are exactly those.
                 if (chain_sha1s.Count >= elt.Length &&
                     chain_sha1s.Take(elt.Length).SequenceEqual(elt))
                 {

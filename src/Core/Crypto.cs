@@ -102,7 +102,7 @@ namespace Daybreak.Core
         }
 
         public static BigInteger ToInteger(byte[] bigEndian) =>
-            new BigInteger(bigEndian.Reverse().Concat(new byte[] {0}).ToArray());
+            new BigInteger(Enumerable.Reverse(bigEndian).Concat(new byte[] {0}).ToArray());
 
         public static byte[] ToBytes(BigInteger value, int length)
         {

@@ -37,6 +37,9 @@ namespace Daybreak.SELDEREXLibraryService
         ErrorValidatingSegment,
         ErrorWrtingSegment,
         ErrorExtractingIcons,
-        ErrorWritingIcons
+        ErrorWritingIcons,
+        ErrorInstallCancelled,
+        ErrorConnectionLost,
+        ErrorDownloadingSegment
     }
 }

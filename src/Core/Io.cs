@@ -252,7 +252,7 @@ namespace Daybreak.Core
 
                 var stream = new FileStream(path, mode, access, share);
                 GC.SuppressFinalize(stream);
-                return stream.SafeFileHandle;
+                return new SafeFileHandle(stream.SafeFileHandle.DangerousGetHandle(), true);
             });
 
         public static FileSystemAccessRule GetAuthedUsersAccessRule() =>

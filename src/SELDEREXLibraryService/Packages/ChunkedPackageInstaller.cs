@@ -709,10 +709,7 @@ namespace Daybreak.SELDEREXLibraryService.Packages {
                                     using (FileStream sfs = new FileStream(sf, FileAccess.Read)) {
                                         sfs.Seek((long) foundChunk.Item2, SeekOrigin.Begin);
                                         fs.Seek(offset, SeekOrigin.Begin);
-                                        // Copies a full SegmentSize bytes even for a last segment
-                                        // shorter than that. The extra bytes fall past this file's
-                                        // end and grow it.
-                                        sfs.CopyNumberOfBytesTo(fs, (int) file.SegmentSize);
+                                        sfs.CopyNumberOfBytesTo(fs, (int) f.UncompressedSize);
                                     }
                                 }
 

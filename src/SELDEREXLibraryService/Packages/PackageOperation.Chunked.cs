@@ -60,7 +60,6 @@ namespace Daybreak.SELDEREXLibraryService.Packages
 
             try
             {
-                IntPtr tx = transaction ?? IntPtr.Zero;
                 bool resuming = Io.PathIsDirectory(null, stagingDir);
                 if (resuming)
                 {
@@ -71,11 +70,26 @@ namespace Daybreak.SELDEREXLibraryService.Packages
                     Io.RecursivelyCreateDirectory(null, stagingDir);
                 }
 
-                installer.FindExistingWholeFiles(tx, installDir, token, installedManifest);
-                if (!inPlace && installedManifest != null && Io.PathIsDirectory(transaction, installDir))
+                bool ReuseInstalledFiles(IntPtr tx)
                 {
-                    installer.HardlinkChangedStaleFiles(tx, installedManifest, installDir, stagingDir);
-                    installer.HardlinkUnknownFiles(tx, installedManifest, installDir, stagingDir);
+                    installer.FindExistingWholeFiles(tx, installDir, token, installedManifest);
+                    if (!inPlace && installedManifest != null && Io.PathIsDirectory(tx, installDir))
+                    {
+                        installer.HardlinkChangedStaleFiles(tx, installedManifest, installDir, stagingDir);
+                        installer.HardlinkUnknownFiles(tx, installedManifest, installDir, stagingDir);
+                    }
+
+                    return true;
+                }
+
+                // These steps take a transaction; without the caller's they get one of their own.
+                if (transaction.HasValue)
+                {
+                    ReuseInstalledFiles(transaction.Value);
+                }
+                else
+                {
+                    TxF.PerformBlockInTransaction(ReuseInstalledFiles);
                 }
 
                 // Staged hard links and sizes are put right before the scan, which would otherwise

@@ -901,8 +901,11 @@ namespace Daybreak.SELDEREXLibraryService.Packages {
                         outFile.Write(uncompressedBuffer, 0, (int) segmentInfo.UncompressedSize);
                         if (outstandingFileSegments[filename] == 0) {
                             // Closing as soon as a file is complete releases the handle before
-                            // InstallFiles moves the file.
-                            outFile.Dispose();
+                            // InstallFiles moves the file. Mono's FileStream leaves the handle
+                            // it was given open, so the handle is disposed as well.
+                            using (outFile.SafeFileHandle) {
+                                outFile.Dispose();
+                            }
                             openFileStreams.Remove(filename);
                         }
                     }

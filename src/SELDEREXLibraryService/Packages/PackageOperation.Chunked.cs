@@ -216,19 +216,17 @@ namespace Daybreak.SELDEREXLibraryService.Packages
                     installer.InstallFiles(transaction, stagingDir, installDir, (done, total) => updater?.UpdateInstallProgress(
                         done, total, ChunkedProgressUpdater.LegacyChunkedInstallStage.Install,
                         ChunkedProgressUpdater.InstallStep.Installing));
-                    Io.RecursivelyDeleteDirectory(transaction, stagingDir, false);
+                    if (Io.PathIsDirectory(transaction, stagingDir))
+                    {
+                        Io.RecursivelyDeleteDirectory(transaction, stagingDir, false);
+                    }
                 }
                 else
                 {
                     if (Io.PathIsDirectory(transaction, installDir))
                     {
                         Lumberjack.Log(Lumberjack.Severity.Debug, $"Moving '{installDir}' aside to '{hotSwapDir}'.");
-                        Io.RecursivelyCreateDirectory(transaction, Io.GetDirectoryName(hotSwapDir));
                         Io.InstallTrustedFile(transaction, installDir, hotSwapDir);
-                    }
-                    else
-                    {
-                        Io.RecursivelyCreateDirectory(transaction, Io.GetDirectoryName(installDir));
                     }
 
                     Io.InstallTrustedFile(transaction, stagingDir, installDir);

@@ -709,10 +709,7 @@ namespace Daybreak.SELDEREXLibraryService.Packages {
                                     using (FileStream sfs = new FileStream(sf, FileAccess.Read)) {
                                         sfs.Seek((long) foundChunk.Item2, SeekOrigin.Begin);
                                         fs.Seek(offset, SeekOrigin.Begin);
-                                        // Copies a full SegmentSize bytes even for a last segment
-                                        // shorter than that. The extra bytes fall past this file's
-                                        // end and grow it.
-                                        sfs.CopyNumberOfBytesTo(fs, (int) file.SegmentSize);
+                                        sfs.CopyNumberOfBytesTo(fs, (int) f.UncompressedSize);
                                     }
                                 }
 
@@ -904,8 +901,11 @@ namespace Daybreak.SELDEREXLibraryService.Packages {
                         outFile.Write(uncompressedBuffer, 0, (int) segmentInfo.UncompressedSize);
                         if (outstandingFileSegments[filename] == 0) {
                             // Closing as soon as a file is complete releases the handle before
-                            // InstallFiles moves the file.
-                            outFile.Dispose();
+                            // InstallFiles moves the file. Mono's FileStream leaves the handle
+                            // it was given open, so the handle is disposed as well.
+                            using (outFile.SafeFileHandle) {
+                                outFile.Dispose();
+                            }
                             openFileStreams.Remove(filename);
                         }
                     }

@@ -9,7 +9,7 @@ namespace Daybreak.Stubs.Store
         private const string Usage =
             "usage: Store.exe sign <file>\n" +
             "       Store.exe make-zip <folder> <package.zip> <canonicalName> <CoreApp|AppDlc|AssetBundle> <version> <versionCode> <thirdParty> [launchFile]\n" +
-            "       Store.exe make-chunked ...";
+            "       Store.exe make-chunked <folder> <package.zip> <cdnFolder> <canonicalName> <version> <versionCode> <segmentSize> [parentCanonicalName]";
 
         public static int Main(string[] args)
         {

@@ -1,3 +1,4 @@
+// Stand-in for the package store's signing: signs any file with the store's key pair, made on first use.
 using System;
 using System.IO;
 using System.Linq;

@@ -9,6 +9,7 @@ using Daybreak.Library;
 using Daybreak.Library.Models;
 using Daybreak.SELDEREXLibraryService;
 using Daybreak.SELDEREXLibraryService.Libraries;
+using Daybreak.Stubs.Store;
 using Daybreak.Util;
 using Xunit;
 
@@ -26,9 +27,9 @@ namespace Daybreak.Tests
         public AssetPackTests()
         {
             Directory.CreateDirectory(root);
-            Environment.SetEnvironmentVariable("DAYBREAK_INSTALL_DIR", Path.Combine(root, "install"));
+            Environment.SetEnvironmentVariable("DAYBREAK_INSTALL_DIR", root);
             Environment.SetEnvironmentVariable("DAYBREAK_PACKAGE_KEY", Path.Combine(root, "key.xml"));
-            library = new Library.Library(LibraryModel.CreateLibrary(null, Path.Combine(root, "library")));
+            library = new Library.Library(LibraryModel.CreateLibrary(null, Path.Combine(root, "Core")));
             controller = new LibraryController(library);
         }
 
@@ -108,7 +109,28 @@ namespace Daybreak.Tests
         [Fact]
         public void ThirdPartyAppGetsAnAssetPackThatGoesWithIt()
         {
-            // TODO: install-zip of a make-zip package
+            var folder = Path.Combine(root, "app");
+            Directory.CreateDirectory(Path.Combine(folder, "bin"));
+            File.Move(CompileApp("app", WriteIcon("app.ico", Tuple.Create(32, Color.FromArgb(0x30, 0x90, 0x60)))),
+                Path.Combine(folder, "bin", "app.exe"));
+            var launchFile = library.InstallDirectoryForPackage(new ZipManifest {CanonicalName = "app"}) + @"\bin\app.exe";
+            var zip = Path.Combine(root, "app.zip");
+            Assert.Equal(0, ZipPackager.Run(new[] {folder, zip, "app", "CoreApp", "1", "1", "true", launchFile}));
+            Assert.Equal(Error.Success, LibraryController.PerformBlockInTransactionDeprecated(tx =>
+                controller.InstallZipPackage(tx, new SignedFile(zip, zip + ".sig"))));
+
+            Assert.Equal(Error.Success, GenerateAssetPack("app"));
+            var pack = library.GetInstalledPackage<AssetPackManifest>(null, "app" + AssetPackManifest.AssetsSuffix);
+            var packDirectory = library.InstallDirectoryForPackage(pack);
+            Assert.Equal(6, pack.Files.Count);
+            foreach (var file in pack.Files)
+                Assert.Equal(file.Value, Crypto.ComputeHash(null, Path.Combine(packDirectory, file.Key)));
+            Assert.Equal("#309060", pack.DominantColor);
+
+            Assert.Equal(Error.Success, LibraryController.PerformBlockInTransactionDeprecated(tx => controller.UninstallPackage(tx, "app")));
+            Assert.False(library.IsPackageInstalled(null, "app"));
+            Assert.False(library.IsPackageInstalled(null, pack.CanonicalName));
+            Assert.False(Directory.Exists(packDirectory));
         }
 
         [Fact]

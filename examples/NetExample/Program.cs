@@ -1,6 +1,6 @@
-// The Net library's example: downloads a file with FileDownloader and prints its stats, sends an
-// analytics event with this machine's details to the OAF helper on OAF_IPC_SOCKET, and prints the
-// substitutions that keep the user's names out of logs.
+// The Net library's example: downloads a file with FileDownloader under the certificate pins and
+// prints its stats, sends an analytics event with this machine's details to the OAF helper on
+// OAF_IPC_SOCKET, and prints the substitutions that keep the user's names out of logs.
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -37,6 +37,7 @@ namespace Daybreak.Examples.Net
                 return 1;
             }
 
+            CertificatePinner.Initialise();
             var networker = new Networker();
             FileDownloader.DownloadStats stats = null;
             FileDownloader.DownloadFile(networker, new SetupFile { Uri = new Uri(args[0]), FileSize = long.Parse(args[1]) },

@@ -41,14 +41,14 @@ namespace Daybreak.Util
                 text.AppendLine($"    Issuer: {certificate.Issuer}");
                 text.AppendLine($"    Serial: {certificate.SerialNumber}, thumbprint: {certificate.Thumbprint}");
                 text.AppendLine($"    Valid from {certificate.NotBefore:u} to {certificate.NotAfter:u}");
-                foreach (var status in element.ChainElementStatus)
+                foreach (var status in element.ChainElementStatus ?? Array.Empty<X509ChainStatus>())
                 {
-                    text.AppendLine($"    Status: {status.Status}: {status.StatusInformation.Trim()}");
+                    text.AppendLine($"    Status: {status.Status}: {status.StatusInformation?.Trim()}");
                 }
             }
-            foreach (var status in chain.ChainStatus)
+            foreach (var status in chain.ChainStatus ?? Array.Empty<X509ChainStatus>())
             {
-                text.AppendLine($"Chain status: {status.Status}: {status.StatusInformation.Trim()}");
+                text.AppendLine($"Chain status: {status.Status}: {status.StatusInformation?.Trim()}");
             }
             return text.ToString();
         }

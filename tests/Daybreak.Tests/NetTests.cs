@@ -196,6 +196,65 @@ namespace Daybreak.Tests
         }
 
         [Fact]
+        public async Task DownloadsOverTlsAreCheckedByTheCallbackThePinnerInstalls()
+        {
+            MakeChain(out _, out _);
+            OpenSsl("pkcs12 -export -in leaf.pem -inkey leaf.key -out leaf.pfx -passout pass:x -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1");
+            var certificate = new X509Certificate2(Path.Combine(_dir, "leaf.pfx"), "x");
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var serving = Task.Run(() =>
+            {
+                try
+                {
+                    while (true)
+                        using (var client = listener.AcceptTcpClient())
+                        using (var tls = new SslStream(client.GetStream()))
+                        {
+                            try
+                            {
+                                tls.AuthenticateAsServer(certificate);
+                                var reader = new StreamReader(tls);
+                                while (!string.IsNullOrEmpty(reader.ReadLine()))
+                                {
+                                }
+                                var head = System.Text.Encoding.ASCII.GetBytes(
+                                    $"HTTP/1.1 200 OK\r\nContent-Length: {_content.Length}\r\nConnection: close\r\n\r\n");
+                                tls.Write(head, 0, head.Length);
+                                tls.Write(_content, 0, _content.Length);
+                            }
+                            catch (IOException)
+                            {
+                            }
+                        }
+                }
+                catch (Exception) when (!listener.Server.IsBound)
+                {
+                }
+            });
+            var uri = new Uri($"https://127.0.0.1:{((IPEndPoint) listener.LocalEndpoint).Port}/file.bin");
+            var previousCallback = ServicePointManager.ServerCertificateValidationCallback;
+            var previousProtocol = ServicePointManager.SecurityProtocol;
+            try
+            {
+                ServicePointManager.ServerCertificateValidationCallback = (sender, cert, chain, errors) => true;
+                var output = new MemoryStream();
+                await new Networker().GetStream(uri, output, null, CancellationToken.None, 0);
+                Assert.Equal(_content, output.ToArray());
+
+                CertificatePinner.Initialise();
+                await Assert.ThrowsAsync<WebException>(() =>
+                    new Networker().GetStream(uri, new MemoryStream(), null, CancellationToken.None, 0));
+            }
+            finally
+            {
+                ServicePointManager.ServerCertificateValidationCallback = previousCallback;
+                ServicePointManager.SecurityProtocol = previousProtocol;
+                listener.Stop();
+            }
+        }
+
+        [Fact]
         public void PinIsTheSha1OfTheSubjectPublicKeyInfoAndPinsMatchLeafFirst()
         {
             var chain = MakeChain(out var leaf, out var ca);

@@ -203,7 +203,7 @@ namespace Daybreak.Tests
             var certificate = new X509Certificate2(Path.Combine(_dir, "leaf.pfx"), "x");
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            var serving = Task.Run(() =>
+            Task.Run(() =>
             {
                 try
                 {

@@ -35,7 +35,7 @@ namespace Daybreak.Gooey
 
         public static Color Yellow1 = 0xEFCA00.ToColour();
 
-        public static Color Black0 = 0x000FFF.ToColour();
+        public static Color Black0 = 0xFFFFFF.ToColour();
         public static Color Black1 = 0xF0F0F0.ToColour();
         public static Color Black2 = 0xD2D2D2.ToColour();
         public static Color Black3 = 0xBABABA.ToColour();

@@ -109,12 +109,15 @@ namespace Daybreak.IPC
 
         public void SendPayloadImmediate(SendPayload payload)
         {
-            // The id is assigned at send time, so ids rise in send order: 0, 1, 2 and so on. It is
-            // used as the key for matching the reply.
-            payload.sequenceId = (_sequenceNum++).ToString();
-            // Dictionary.Add throws on a duplicate key, so a payload object that has already been
-            // sent with an id still awaiting a reply cannot be sent again.
-            SentPayloads.Add(payload.sequenceId, payload);
+            lock (SentPayloads)
+            {
+                // The id is assigned at send time, so ids rise in send order: 0, 1, 2 and so on. It is
+                // used as the key for matching the reply.
+                payload.sequenceId = (_sequenceNum++).ToString();
+                // Dictionary.Add throws on a duplicate key, so a payload object that has already been
+                // sent with an id still awaiting a reply cannot be sent again.
+                SentPayloads.Add(payload.sequenceId, payload);
+            }
             // Throws NullReferenceException if no connection exists; SendPayloadToOaf checks
             // IsConnected first, but direct callers must do the same.
             _connection.SendPayload(payload);
@@ -161,10 +164,14 @@ namespace Daybreak.IPC
                 switch (response.payloadType)
                 {
                     case RecvPayloadTypes.NOTIFICATION:
-                        // The cast assumes the decoder map still maps NOTIFICATION to
-                        // RecvNotificationInnerData. If decoding was skipped, payload is a
-                        // RecvBlank and this cast throws on the reader thread.
-                        var errorData = (RecvNotificationInnerData)response.payload;
+                        // If decoding was skipped, payload is a RecvBlank; the notification is
+                        // still an error, with the interface's default description.
+                        var errorData = response.payload as RecvNotificationInnerData;
+                        if (errorData == null)
+                        {
+                            error = new OafError();
+                            break;
+                        }
                         Lumberjack.SafeLog(Lumberjack.Severity.Spam,
                             $"Received IPC payload of type {errorData.notificationType} ({errorData.errorCode}): {errorData.title}, {errorData.description}");
                         error = new OafError(errorData);
@@ -174,12 +181,16 @@ namespace Daybreak.IPC
                 }
 
                 //match recv payload to sent payload and drain invoke list
-                if (response.sequenceId.Length > 0 && SentPayloads.ContainsKey(response.sequenceId))
+                SendPayload ourPayload = null;
+                lock (SentPayloads)
                 {
                     // Each sequence id is matched at most once; the entry is removed so a repeated
                     // reply with the same id reaches only the general listeners.
-                    var ourPayload = SentPayloads[response.sequenceId];
-                    SentPayloads.Remove(response.sequenceId);
+                    if (response.sequenceId.Length > 0 && SentPayloads.TryGetValue(response.sequenceId, out ourPayload))
+                        SentPayloads.Remove(response.sequenceId);
+                }
+                if (ourPayload != null)
+                {
                     if (ourPayload.OnRecvResponse != null)
                     {
                         ourPayload.OnRecvResponse(ourPayload, response, error);
@@ -187,7 +198,8 @@ namespace Daybreak.IPC
                 }
 
                 //send out events to general recv listeners
-                if (RecvPayloadEvents.InnerMap.ContainsKey(response.payloadType))
+                if (RecvPayloadEvents.InnerMap.ContainsKey(response.payloadType) &&
+                    RecvPayloadEvents[response.payloadType] != null)
                 {
                     // Listeners receive null as the sent payload because general events are not
                     // tied to a request. They run after the request-specific callback.
@@ -283,7 +295,7 @@ namespace Daybreak.IPC
                 r.messageType = json.Value<string>("messageType");
                 r.payloadType = json.Value<string>("payloadType");
                 r.timestamp = json.Value<string>("timestamp");
-                r.sequenceId = json.Value<string>("sequenceId");
+                r.sequenceId = json.Value<string>("sequenceId") ?? "";
             }
             catch (Exception ex)
             {

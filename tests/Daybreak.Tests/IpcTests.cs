@@ -2,12 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using Daybreak.Core;
 using Daybreak.IPC;
 using Daybreak.SELDEREXLibraryService;
 using Daybreak.SELDEREXLibraryService.IPC;
 using Daybreak.Stubs.Oaf;
+using Mono.Unix;
 using Xunit;
 
 namespace Daybreak.Tests
@@ -132,6 +135,54 @@ namespace Daybreak.Tests
 
                 Assert.True(lost.Wait(Timeout));
                 Assert.False(_connector.IsConnected());
+            }
+        }
+
+        [Fact]
+        public void ReaderOutlivesPushesWithoutSequenceIdOrListenersAndUndecodedNotifications()
+        {
+            _connector.Destroy();
+            var socket = Path.Combine(_dir, "raw.sock");
+            using (var listener = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified))
+            {
+                listener.Bind(new UnixEndPoint(socket));
+                listener.Listen(1);
+                Environment.SetEnvironmentVariable("OAF_IPC_SOCKET", socket);
+                var connector = new LibrarianOafConnector();
+                try
+                {
+                    using (var helper = listener.Accept())
+                    using (var done = new ManualResetEventSlim())
+                    {
+                        string path = null;
+                        OafError error = null;
+                        Assert.Null(connector.RecvPayloadEvents[RecvPayloadTypes.PLAIN_STRING]);
+                        connector.RecvPayloadEvents[LibrarianRecvPayloadTypes.CHUNK_DOWNLOADED] =
+                            (sent, recv, err) => path = ((RecvChunkDownloadedData) recv.payload).path;
+                        connector.RequestLogEvent(Lumberjack.Severity.Info, "install", "started", true,
+                            callbackCoroutine: (sent, recv, err) =>
+                            {
+                                error = err;
+                                done.Set();
+                            });
+
+                        foreach (var message in new[]
+                        {
+                            "{\"messageType\":\"PUSH\",\"payloadType\":\"CHUNK_DOWNLOADED\",\"payload\":{\"path\":\"a\"}}",
+                            "{\"messageType\":\"PUSH\",\"payloadType\":\"PLAIN_STRING\",\"payload\":{\"value\":\"b\"},\"sequenceId\":\"\"}",
+                            "{\"messageType\":\"ALERT\",\"payloadType\":\"NOTIFICATION\",\"payload\":{},\"sequenceId\":\"0\"}"
+                        })
+                            helper.Send(Encoding.UTF8.GetBytes(message + "\0"));
+
+                        Assert.True(done.Wait(Timeout));
+                        Assert.Equal("a", path);
+                        Assert.NotNull(error);
+                    }
+                }
+                finally
+                {
+                    connector.Destroy();
+                }
             }
         }
     }

@@ -679,7 +679,7 @@ namespace Daybreak.SELDEREXLibraryService.Libraries
                     widgetLibrary.InstallDirectoryForPackage(manifest), null, null,
                     tx => FinishInstall(tx, manifest), transaction, true);
                 // Stale file cleanup
-                if (installedManifest != null) {
+                if (installedManifest != null && installError == Error.Success) {
                     PackageOperation.DeleteStaleFiles(transaction, manifest, installedManifest,
                         widgetLibrary.InstallDirectoryForPackage(manifest));
                 }
@@ -940,6 +940,10 @@ namespace Daybreak.SELDEREXLibraryService.Libraries
             } catch (Io.IoException e) {
                 Lumberjack.Log(Lumberjack.Severity.Error, $"Error writing icons: {e}");
                 return Error.ErrorWritingIcons;
+            } finally {
+                foreach (var bitmap in new[] {originalIcon, originalSquareCover, iconImage, fanartImage, cardBackgroundImage, logoTransparentImage}) {
+                    bitmap.Dispose();
+                }
             }
 
             // Hashes are computed from the files as written, so verification matches what is

@@ -136,8 +136,10 @@ namespace Daybreak.SELDEREXLibraryService.Packages {
         public HashSet<string> OutstandingSegments {
             get {
                 HashSet<string> all = new HashSet<string>();
-                foreach (KeyValuePair<string, Dictionary<string, List<ulong>>> canonical in OutstandingSegmentMap) {
-                    all.UnionWith(canonical.Value.Keys);
+                lock (OutstandingSegmentMap) {
+                    foreach (KeyValuePair<string, Dictionary<string, List<ulong>>> canonical in OutstandingSegmentMap) {
+                        all.UnionWith(canonical.Value.Keys);
+                    }
                 }
 
                 return all;
@@ -437,11 +439,11 @@ namespace Daybreak.SELDEREXLibraryService.Packages {
                         Lumberjack.Log(Lumberjack.Severity.Debug, $"File '{stagedPath}' is the wrong size; fixing.");
                         SafeFileHandle fh;
                         try {
-                            // CreateAlways truncates the file, so a wrong-sized staged file loses
-                            // all its contents before SetLength extends it with zeros.
+                            // The file is opened as it is, so SetLength keeps the bytes it holds
+                            // and only cuts or extends it with zeros.
                             fh = Io.CreateFile(transaction: (IntPtr?) null, path: stagedPath,
                                 accessRights: AccessRight.GenericWrite, shareMode: FileShareMode.Read,
-                                creationDisposition: FileCreationDisposition.CreateAlways,
+                                creationDisposition: FileCreationDisposition.OpenExisting,
                                 fileAttribute: FileAttribute.Normal);
                         }
                         catch (Exception e) {
@@ -768,158 +770,170 @@ namespace Daybreak.SELDEREXLibraryService.Packages {
                 }
             }
 
-            while (neededChunks.Count > 0) {
-                // Blocks until a path arrives. Cancellation throws OperationCanceledException out
-                // of the loop with file streams still open.
-                string f = _segmentQueue.Take(cancelToken);
-                // The file name, lower-cased, is the chunk's strong hash, despite the variable
-                // name.
-                var weak = Path.GetFileName(f).ToLower();
-                var segmentInfo = FindByStrongHash(weak);
-                if (segmentInfo == null) {
-                    Lumberjack.Log(Lumberjack.Severity.Error,
-                        $"We received segment '{weak}' which we know nothing about");
-                    continue;
-                }
-
-                // Removed before decoding. A failed chunk that is retried is no longer counted
-                // here, so the loop can end without it unless it is queued again.
-                neededChunks.Remove(weak);
-                if (uncompressedBufferLength < (long) segmentInfo.UncompressedSize) {
-                    uncompressedBuffer = new byte[segmentInfo.UncompressedSize];
-                    uncompressedBufferLength = (long) segmentInfo.UncompressedSize;
-                }
-
-                try {
-                    using (FileStream fs = new FileStream(
-                        Io.CreateFile(transaction: null, path: f, accessRights: AccessRight.GenericRead,
-                            shareMode: FileShareMode.Read, creationDisposition: FileCreationDisposition.OpenExisting,
-                            fileAttribute: FileAttribute.Normal), FileAccess.Read)) {
-                        if (compressedBufferLength < fs.Length) {
-                            // Sanity limit: a compressed file over 1 KiB and more than twice its
-                            // uncompressed size is refused. For example, a 100-byte chunk may
-                            // still arrive as 1000 bytes, because the 1 KiB floor covers small
-                            // chunks.
-                            if (fs.Length > 1024 && fs.Length > 2 * (long) segmentInfo.UncompressedSize) {
-                                throw new LibrarianException(
-                                    $"Compressed chunk {weak} impossibly large.",
-                                    Error.ErrorDeflatingSegment);
-                            }
-
-                            compressedBuffer = new byte[fs.Length];
-                            compressedBufferLength = fs.Length;
-                        }
-
-                        int offset = 0;
-                        int len = (int) fs.Length;
-                        while (offset < len) {
-                            // Read can return fewer bytes than asked, so it loops until the whole
-                            // file is in the buffer.
-                            offset += fs.Read(compressedBuffer, offset, len - offset);
-                        }
-
-                        using (MemoryStream ms = new MemoryStream(compressedBuffer, 0, len)) {
-                            // These two bytes are the zlib header, which DeflateStream cannot
-                            // parse.
-                            ms.ReadByte();
-                            ms.ReadByte();
-                            using (DeflateStream inflate =
-                                new DeflateStream(ms, CompressionMode.Decompress)) {
-                                // One Read call is trusted to fill the whole chunk. A short read
-                                // leaves stale buffer bytes, which the hash check then rejects.
-                                inflate.Read(uncompressedBuffer, 0, (int) segmentInfo.UncompressedSize);
-                            }
-                        }
-                    }
-                }
-                catch (Exception e) {
-                    Lumberjack.Log(Lumberjack.Severity.Error, $"Error deflating '{f}'.{Environment.NewLine}{e}");
-                    if (!AttemptSegmentRetry(weak)) {
-                        return Error.ErrorDeflatingSegment;
+            try {
+                while (neededChunks.Count > 0) {
+                    // Blocks until a path arrives. Cancellation throws OperationCanceledException out
+                    // of the loop, and the finally below closes the open file streams.
+                    string f = _segmentQueue.Take(cancelToken);
+                    // The file name, lower-cased, is the chunk's strong hash, despite the variable
+                    // name.
+                    var weak = Path.GetFileName(f).ToLower();
+                    var segmentInfo = FindByStrongHash(weak);
+                    if (segmentInfo == null) {
+                        Lumberjack.Log(Lumberjack.Severity.Error,
+                            $"We received segment '{weak}' which we know nothing about");
+                        continue;
                     }
 
-                    continue;
-                }
+                    // Removed before decoding. A failed chunk that is retried is no longer counted
+                    // here, so the loop can end without it unless it is queued again.
+                    neededChunks.Remove(weak);
+                    if (uncompressedBufferLength < (long) segmentInfo.UncompressedSize) {
+                        uncompressedBuffer = new byte[segmentInfo.UncompressedSize];
+                        uncompressedBufferLength = (long) segmentInfo.UncompressedSize;
+                    }
 
-                if (deleteSegmentFiles) {
                     try {
-                        Io.DeleteFile(transaction: null, path: f);
+                        using (FileStream fs = new FileStream(
+                            Io.CreateFile(transaction: null, path: f, accessRights: AccessRight.GenericRead,
+                                shareMode: FileShareMode.Read, creationDisposition: FileCreationDisposition.OpenExisting,
+                                fileAttribute: FileAttribute.Normal), FileAccess.Read)) {
+                            if (compressedBufferLength < fs.Length) {
+                                // Sanity limit: a compressed file over 1 KiB and more than twice its
+                                // uncompressed size is refused. For example, a 100-byte chunk may
+                                // still arrive as 1000 bytes, because the 1 KiB floor covers small
+                                // chunks.
+                                if (fs.Length > 1024 && fs.Length > 2 * (long) segmentInfo.UncompressedSize) {
+                                    throw new LibrarianException(
+                                        $"Compressed chunk {weak} impossibly large.",
+                                        Error.ErrorDeflatingSegment);
+                                }
+
+                                compressedBuffer = new byte[fs.Length];
+                                compressedBufferLength = fs.Length;
+                            }
+
+                            int offset = 0;
+                            int len = (int) fs.Length;
+                            while (offset < len) {
+                                // Read can return fewer bytes than asked, so it loops until the whole
+                                // file is in the buffer.
+                                offset += fs.Read(compressedBuffer, offset, len - offset);
+                            }
+
+                            using (MemoryStream ms = new MemoryStream(compressedBuffer, 0, len)) {
+                                // These two bytes are the zlib header, which DeflateStream cannot
+                                // parse.
+                                ms.ReadByte();
+                                ms.ReadByte();
+                                using (DeflateStream inflate =
+                                    new DeflateStream(ms, CompressionMode.Decompress)) {
+                                    // Read can return fewer bytes than asked, so it loops until the
+                                    // whole chunk is inflated or the stream ends.
+                                    int inflated = 0, read;
+                                    while (inflated < (int) segmentInfo.UncompressedSize &&
+                                           (read = inflate.Read(uncompressedBuffer, inflated, (int) segmentInfo.UncompressedSize - inflated)) > 0) {
+                                        inflated += read;
+                                    }
+                                }
+                            }
+                        }
                     }
                     catch (Exception e) {
-                        Lumberjack.Log(Lumberjack.Severity.Error,
-                            $"Unable to delete segment file '{f}'.\n{e}");
-                    }
-                }
+                        Lumberjack.Log(Lumberjack.Severity.Error, $"Error deflating '{f}'.{Environment.NewLine}{e}");
+                        if (!AttemptSegmentRetry(weak)) {
+                            return Error.ErrorDeflatingSegment;
+                        }
 
-                // The check covers only the first UncompressedSize bytes, because the buffer is
-                // reused and may be larger.
-                string hash = Crypto.ComputeHash(uncompressedBuffer, (int) segmentInfo.UncompressedSize);
-                if (hash != weak) {
-                    Lumberjack.Log(Lumberjack.Severity.Error, $"Segment '{weak}' doesn't match its SHA256");
-                    if (!AttemptSegmentRetry(weak)) {
-                        return Error.ErrorValidatingSegment;
+                        continue;
                     }
-                } else {
-                    foreach (Tuple<string, ulong> segmentFilenameOffset in GetSegmentLocations(weak)) {
-                        var filename = segmentFilenameOffset.Item1;
-                        var unpackedOffset = segmentFilenameOffset.Item2;
-                        string path = Path.Combine(destDir, filename);
-                        Lumberjack.Log(Lumberjack.Severity.Spam,
-                            $"Writing segment '{weak}' to {path} offset {unpackedOffset}");
-                        // This count goes down for every location, before the write. It reaches
-                        // zero just as the last segment of that file is written.
-                        outstandingFileSegments[filename]--;
-                        FileStream outFile;
-                        openFileStreams.TryGetValue(filename, out outFile);
-                        if (outFile == null) {
-                            SafeFileHandle fh;
-                            try {
-                                fh = Io.CreateFile(transaction: null, path: path,
-                                    accessRights: AccessRight.GenericRead | AccessRight.GenericWrite,
-                                    shareMode: FileShareMode.Read,
-                                    creationDisposition: FileCreationDisposition.OpenAlways,
-                                    fileAttribute: FileAttribute.Normal);
+
+                    if (deleteSegmentFiles) {
+                        try {
+                            Io.DeleteFile(transaction: null, path: f);
+                        }
+                        catch (Exception e) {
+                            Lumberjack.Log(Lumberjack.Severity.Error,
+                                $"Unable to delete segment file '{f}'.\n{e}");
+                        }
+                    }
+
+                    // The check covers only the first UncompressedSize bytes, because the buffer is
+                    // reused and may be larger.
+                    string hash = Crypto.ComputeHash(uncompressedBuffer, (int) segmentInfo.UncompressedSize);
+                    if (hash != weak) {
+                        Lumberjack.Log(Lumberjack.Severity.Error, $"Segment '{weak}' doesn't match its SHA256");
+                        if (!AttemptSegmentRetry(weak)) {
+                            return Error.ErrorValidatingSegment;
+                        }
+                    } else {
+                        foreach (Tuple<string, ulong> segmentFilenameOffset in GetSegmentLocations(weak)) {
+                            var filename = segmentFilenameOffset.Item1;
+                            var unpackedOffset = segmentFilenameOffset.Item2;
+                            string path = Path.Combine(destDir, filename);
+                            Lumberjack.Log(Lumberjack.Severity.Spam,
+                                $"Writing segment '{weak}' to {path} offset {unpackedOffset}");
+                            // This count goes down for every location, before the write. It reaches
+                            // zero just as the last segment of that file is written.
+                            outstandingFileSegments[filename]--;
+                            FileStream outFile;
+                            openFileStreams.TryGetValue(filename, out outFile);
+                            if (outFile == null) {
+                                SafeFileHandle fh;
+                                try {
+                                    fh = Io.CreateFile(transaction: null, path: path,
+                                        accessRights: AccessRight.GenericRead | AccessRight.GenericWrite,
+                                        shareMode: FileShareMode.Read,
+                                        creationDisposition: FileCreationDisposition.OpenAlways,
+                                        fileAttribute: FileAttribute.Normal);
+                                }
+                                catch (Exception e) {
+                                    Lumberjack.Log(Lumberjack.Severity.Error,
+                                        $"Error opening file '{path}'.\n{e}");
+                                    return Error.ErrorWrtingSegment;
+                                }
+
+                                outFile = new FileStream(fh, FileAccess.Write);
+                                openFileStreams.Add(filename, outFile);
                             }
-                            catch (Exception e) {
+
+                            // The stream was just looked up or added, so this lookup is only a guard.
+                            if (!openFileStreams.TryGetValue(filename, out outFile)) {
                                 Lumberjack.Log(Lumberjack.Severity.Error,
-                                    $"Error opening file '{path}'.\n{e}");
+                                    $"Missing file stream for file '{path}'.");
                                 return Error.ErrorWrtingSegment;
                             }
 
-                            outFile = new FileStream(fh, FileAccess.Write);
-                            openFileStreams.Add(filename, outFile);
-                        }
-
-                        // The stream was just looked up or added, so this lookup is only a guard.
-                        if (!openFileStreams.TryGetValue(filename, out outFile)) {
-                            Lumberjack.Log(Lumberjack.Severity.Error,
-                                $"Missing file stream for file '{path}'.");
-                            return Error.ErrorWrtingSegment;
-                        }
-
-                        outFile.Seek((long) unpackedOffset, SeekOrigin.Begin);
-                        outFile.Write(uncompressedBuffer, 0, (int) segmentInfo.UncompressedSize);
-                        if (outstandingFileSegments[filename] == 0) {
-                            // Closing as soon as a file is complete releases the handle before
-                            // InstallFiles moves the file. Mono's FileStream leaves the handle
-                            // it was given open, so the handle is disposed as well.
-                            using (outFile.SafeFileHandle) {
-                                outFile.Dispose();
+                            outFile.Seek((long) unpackedOffset, SeekOrigin.Begin);
+                            outFile.Write(uncompressedBuffer, 0, (int) segmentInfo.UncompressedSize);
+                            if (outstandingFileSegments[filename] == 0) {
+                                // Closing as soon as a file is complete releases the handle before
+                                // InstallFiles moves the file. Mono's FileStream leaves the handle
+                                // it was given open, so the handle is disposed as well.
+                                using (outFile.SafeFileHandle) {
+                                    outFile.Dispose();
+                                }
+                                openFileStreams.Remove(filename);
                             }
-                            openFileStreams.Remove(filename);
                         }
-                    }
 
-                    ++_doneChunks;
-                    // Progress is reported only when this loop's remaining count equals what is
-                    // still queued, so it is not sent after every chunk.
-                    if (neededChunks.Count - _segmentQueue.Count == 0) {
-                        updater?.UpdateInstallProgress(_doneChunks, TotalChunks,
-                            ChunkedProgressUpdater.LegacyChunkedInstallStage.Compose,
-                            ChunkedProgressUpdater.InstallStep.Composing);
-                    }
+                        Interlocked.Increment(ref _doneChunks);
+                        // Progress is reported only when this loop's remaining count equals what is
+                        // still queued, so it is not sent after every chunk.
+                        if (neededChunks.Count - _segmentQueue.Count == 0) {
+                            updater?.UpdateInstallProgress(_doneChunks, TotalChunks,
+                                ChunkedProgressUpdater.LegacyChunkedInstallStage.Compose,
+                                ChunkedProgressUpdater.InstallStep.Composing);
+                        }
 
-                    MarkChunkDone(weak);
+                        MarkChunkDone(weak);
+                    }
+                }
+            } finally {
+                foreach (FileStream outFile in openFileStreams.Values) {
+                    using (outFile.SafeFileHandle) {
+                        outFile.Dispose();
+                    }
                 }
             }
 
@@ -932,9 +946,11 @@ namespace Daybreak.SELDEREXLibraryService.Packages {
         /// OutstandingSegmentMap was already built.
         /// </summary>
         private void MarkChunkDone(string strongHash) {
-            foreach (var canonical in _outstandingSegmentMap) {
-                if (canonical.Value.ContainsKey(strongHash)) {
-                    canonical.Value.Remove(strongHash);
+            lock (_outstandingSegmentMap) {
+                foreach (var canonical in _outstandingSegmentMap) {
+                    if (canonical.Value.ContainsKey(strongHash)) {
+                        canonical.Value.Remove(strongHash);
+                    }
                 }
             }
         }
@@ -944,12 +960,15 @@ namespace Daybreak.SELDEREXLibraryService.Packages {
         /// times. The third failure ends the loop with an error.
         /// </summary>
         private bool AttemptSegmentRetry(string segment) {
-            if (!_segmentFailures.ContainsKey(segment)) {
-                _segmentFailures[segment] = 0;
-            }
+            bool tooManyFailures;
+            lock (_segmentFailures) {
+                if (!_segmentFailures.ContainsKey(segment)) {
+                    _segmentFailures[segment] = 0;
+                }
 
-            _segmentFailures[segment]++;
-            var tooManyFailures = _segmentFailures[segment] >= MaxFailuresForSegment;
+                _segmentFailures[segment]++;
+                tooManyFailures = _segmentFailures[segment] >= MaxFailuresForSegment;
+            }
             if (tooManyFailures) {
                 Lumberjack.Log(Lumberjack.Severity.Error, $"Segment '{segment}' failed too many times.");
             }

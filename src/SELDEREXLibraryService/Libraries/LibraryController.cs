@@ -19,11 +19,11 @@ namespace Daybreak.SELDEREXLibraryService.Libraries
     /// </summary>
     public class LibraryController
     {
-        private readonly Library.Library widgetLibrary;
+        private readonly Library.Library _library;
 
         public LibraryController(Library.Library library)
         {
-            widgetLibrary = library;
+            _library = library;
         }
 
         /// <summary>
@@ -34,7 +34,7 @@ namespace Daybreak.SELDEREXLibraryService.Libraries
         public CommonManifest GetInstalledLibraryPackage(IntPtr? transaction, string canonicalName)
         {
             try {
-                return widgetLibrary.GetInstalledPackage(transaction, canonicalName);
+                return _library.GetInstalledPackage(transaction, canonicalName);
             } catch (Library.PackageNotFoundException pnfe) {
                 throw new LibrarianException(
                     $"Package {canonicalName} not found",
@@ -53,7 +53,7 @@ namespace Daybreak.SELDEREXLibraryService.Libraries
         public T GetInstalledLibraryPackage<T>(IntPtr? transaction, string canonicalName) where T : CommonManifest
         {
             try {
-                return widgetLibrary.GetInstalledPackage<T>(transaction, canonicalName);
+                return _library.GetInstalledPackage<T>(transaction, canonicalName);
             } catch (Library.PackageNotFoundException pnfe) {
                 throw new LibrarianException(
                     $"Package {canonicalName} not found",
@@ -91,7 +91,7 @@ namespace Daybreak.SELDEREXLibraryService.Libraries
             } else {
                 // The directory is resolved from the loaded manifest, not the name, so the
                 // manifest must have loaded first.
-                string installDirectory = widgetLibrary.InstallDirectoryForPackage(appManifest);
+                string installDirectory = _library.InstallDirectoryForPackage(appManifest);
                 try {
                     // Remove contents
                     Io.RecursivelyDeleteDirectory(null, installDirectory, false);
@@ -115,14 +115,14 @@ namespace Daybreak.SELDEREXLibraryService.Libraries
             // manifest that still points at the package.
             try {
                 // Remove manifest
-                Io.UninstallFile(transaction, widgetLibrary.InstallPathForPackageManifest(packageName));
+                Io.UninstallFile(transaction, _library.InstallPathForPackageManifest(packageName));
             } catch (Io.IoException manifestIoe) {
                 Lumberjack.Log(Lumberjack.Severity.Error, $"Error uninstalling manifest file.\n{manifestIoe}");
                 return Error.ErrorDeletingPackageManifest;
             }
 
             // The mini-manifest is optional, and a missing one is not an error.
-            string minimanifestPath = widgetLibrary.InstallPathForPackageMiniManifest(packageName);
+            string minimanifestPath = _library.InstallPathForPackageMiniManifest(packageName);
             try {
                 if (Io.PathIsFile(transaction, minimanifestPath)) {
                     // Remove mini-manifest
@@ -143,9 +143,9 @@ namespace Daybreak.SELDEREXLibraryService.Libraries
         /// </summary>
         public Error MovePackage(IntPtr transaction, string packageName, Library.Library newLibrary)
         {
-            Lumberjack.Log(Lumberjack.Severity.Info, $"Moving package {packageName} from {widgetLibrary.BaseDirectory} to {newLibrary.BaseDirectory}");
+            Lumberjack.Log(Lumberjack.Severity.Info, $"Moving package {packageName} from {_library.BaseDirectory} to {newLibrary.BaseDirectory}");
 
-            if (!widgetLibrary.IsPackageInstalled(transaction, packageName)) {
+            if (!_library.IsPackageInstalled(transaction, packageName)) {
                 return Error.ErrorPackageDoesNotExist;
             }
 
@@ -160,11 +160,11 @@ namespace Daybreak.SELDEREXLibraryService.Libraries
             // Records that files were copied rather than moved, so the source directory must be
             // deleted once the manifests are in place.
             var copy = false;
-            if (Io.GetPathVolumeId(widgetLibrary.BaseDirectory) == Io.GetPathVolumeId(newLibrary.BaseDirectory)) {
+            if (Io.GetPathVolumeId(_library.BaseDirectory) == Io.GetPathVolumeId(newLibrary.BaseDirectory)) {
                 // Move (same disk)
                 Lumberjack.Log(Lumberjack.Severity.Info, $"Both locations are on the same volume");
 
-                string sourceInstallDirectory = widgetLibrary.InstallDirectoryForPackage(manifestToMove);
+                string sourceInstallDirectory = _library.InstallDirectoryForPackage(manifestToMove);
                 string targetInstallDirectory = newLibrary.InstallDirectoryForPackage(manifestToMove);
                 try {
                     // The directory move is part of the transaction, so a later manifest failure
@@ -183,7 +183,7 @@ namespace Daybreak.SELDEREXLibraryService.Libraries
                 // transaction, so a later failure leaves them in the target.
                 foreach (var file in manifestToMove.FileNames) {
                     try {
-                        string source = Path.Combine(widgetLibrary.InstallDirectoryForPackage(manifestToMove), file);
+                        string source = Path.Combine(_library.InstallDirectoryForPackage(manifestToMove), file);
                         string target = Path.Combine(newLibrary.InstallDirectoryForPackage(manifestToMove), file);
                         Io.CopyFile(null, source, target);
                     } catch (Io.IoException ioe) {
@@ -197,7 +197,7 @@ namespace Daybreak.SELDEREXLibraryService.Libraries
             try {
                 // The manifests are moved after the contents, so the new library never lists a
                 // package whose files are missing.
-                Io.InstallTrustedFile(transaction, widgetLibrary.InstallPathForPackageManifest(manifestToMove.CanonicalName), newLibrary.InstallPathForPackageManifest(manifestToMove.CanonicalName));
+                Io.InstallTrustedFile(transaction, _library.InstallPathForPackageManifest(manifestToMove.CanonicalName), newLibrary.InstallPathForPackageManifest(manifestToMove.CanonicalName));
             } catch (Io.IoException ioe) {
                 Lumberjack.Log(Lumberjack.Severity.Error, $"Error moving manifest.{Environment.NewLine}{ioe}");
                 return Error.ErrorInstallingPackageManifest;
@@ -206,7 +206,7 @@ namespace Daybreak.SELDEREXLibraryService.Libraries
             try {
                 // Unlike uninstall, this requires the mini-manifest to exist, so a package without
                 // one fails here after its manifest has already moved.
-                Io.InstallTrustedFile(transaction, widgetLibrary.InstallPathForPackageMiniManifest(manifestToMove.CanonicalName), newLibrary.InstallPathForPackageMiniManifest(manifestToMove.CanonicalName));
+                Io.InstallTrustedFile(transaction, _library.InstallPathForPackageMiniManifest(manifestToMove.CanonicalName), newLibrary.InstallPathForPackageMiniManifest(manifestToMove.CanonicalName));
             } catch (Io.IoException ioe) {
                 Lumberjack.Log(Lumberjack.Severity.Error, $"Error moving mini manifest.{Environment.NewLine}{ioe}");
                 return Error.ErrorInstallingPackageManifest;
@@ -214,7 +214,7 @@ namespace Daybreak.SELDEREXLibraryService.Libraries
 
             if (copy) {
                 // Runs outside the transaction, and an IoException here propagates to the caller.
-                Io.RecursivelyDeleteDirectory(null, widgetLibrary.InstallDirectoryForPackage(manifestToMove), true);
+                Io.RecursivelyDeleteDirectory(null, _library.InstallDirectoryForPackage(manifestToMove), true);
             }
 
             return Error.Success;
@@ -251,7 +251,7 @@ namespace Daybreak.SELDEREXLibraryService.Libraries
             foreach (var dlcFile in dlc.FileNames) {
                 // DLC files live inside the parent app's install directory, so their paths are
                 // resolved against the app manifest.
-                var installedFileName = Path.Combine(widgetLibrary.InstallDirectoryForPackage(appManifest), dlcFile);
+                var installedFileName = Path.Combine(_library.InstallDirectoryForPackage(appManifest), dlcFile);
                 try {
                     Io.UninstallFile(transaction, installedFileName);
                 } catch (Exception ioe) {
@@ -274,7 +274,7 @@ namespace Daybreak.SELDEREXLibraryService.Libraries
         /// </summary>
         private void MergeInstalledDlc(ChunkedManifest applicationManifest)
         {
-            if (!widgetLibrary.IsPackageInstalled(null, applicationManifest.CanonicalName)) {
+            if (!_library.IsPackageInstalled(null, applicationManifest.CanonicalName)) {
                 return;
             }
 
@@ -354,7 +354,7 @@ namespace Daybreak.SELDEREXLibraryService.Libraries
                 // Extraction runs in its own short transaction, separate from the commit below, so
                 // extracted temp files stay even if the install later fails.
                 packageManifests = TxF.PerformBlockInTransaction(transaction =>
-                    LibrarianOperation.ExtractPackages<ChunkedManifest>(transaction, zips, widgetLibrary.TempDirectory)
+                    LibrarianOperation.ExtractPackages<ChunkedManifest>(transaction, zips, _library.TempDirectory)
                         .Select(info => info.Manifest).ToList()
                 );
             } catch (LibrarianException e) {
@@ -372,7 +372,7 @@ namespace Daybreak.SELDEREXLibraryService.Libraries
 
             // Determine if this is a hot-swap or an upgrade.
             CommonManifest installedManifest = null;
-            if (widgetLibrary.IsPackageInstalled(null, applicationManifest.CanonicalName)) {
+            if (_library.IsPackageInstalled(null, applicationManifest.CanonicalName)) {
                 installedManifest = GetInstalledLibraryPackage(null, applicationManifest.CanonicalName);
                 Lumberjack.Log(Lumberjack.Severity.Debug, $"Found existing manifest for '{installedManifest.CanonicalName}' version code {installedManifest.VersionCode}");
             }
@@ -413,9 +413,9 @@ namespace Daybreak.SELDEREXLibraryService.Libraries
                 applicationManifest.CanonicalName,
                 installedManifest,
                 installer,
-                Path.Combine(widgetLibrary.StagingDirectory, applicationManifest.CanonicalName),
-                widgetLibrary.InstallDirectoryForPackage(applicationManifest),
-                Path.Combine(widgetLibrary.TempDirectory, applicationManifest.CanonicalName),
+                Path.Combine(_library.StagingDirectory, applicationManifest.CanonicalName),
+                _library.InstallDirectoryForPackage(applicationManifest),
+                Path.Combine(_library.TempDirectory, applicationManifest.CanonicalName),
                 updater,
                 chunkDownloader,
                 oafCancellationHandler,
@@ -427,13 +427,13 @@ namespace Daybreak.SELDEREXLibraryService.Libraries
 
             // The GUID suffix keeps each hot-swap folder unique, so leftovers from an earlier run
             // cannot collide.
-            var hotSwapDir = Path.Combine(widgetLibrary.HotSwapDirectory,
+            var hotSwapDir = Path.Combine(_library.HotSwapDirectory,
                 $"{applicationManifest.CanonicalName}-{Guid.NewGuid():D}");
             // FinishInstall runs inside the same transaction, so the files and the manifests
             // commit or roll back together.
             var txnResult = PerformBlockInTransactionDeprecated(transaction => PackageOperation.FinishChunkedPackageInstall(installer, installedManifest,
-                Path.Combine(widgetLibrary.StagingDirectory, applicationManifest.CanonicalName),
-                widgetLibrary.InstallDirectoryForPackage(applicationManifest), hotSwapDir, updater,
+                Path.Combine(_library.StagingDirectory, applicationManifest.CanonicalName),
+                _library.InstallDirectoryForPackage(applicationManifest), hotSwapDir, updater,
                 tx => FinishInstall(tx, applicationManifest), transaction, inPlace));
             ClobberHotSwapDirectory(null);
             return txnResult;
@@ -450,10 +450,10 @@ namespace Daybreak.SELDEREXLibraryService.Libraries
             PackageInfo<ZipManifest> packageManifest;
 
             // Clear hot-swap directory, don't worry about errors
-            if (!widgetLibrary.IsAppLibrary) {
+            if (!_library.IsAppLibrary) {
                 try {
-                    if (Io.PathIsDirectory(transaction, widgetLibrary.HotSwapDirectory)) {
-                        Io.RecursivelyDeleteDirectory(transaction, widgetLibrary.HotSwapDirectory, false);
+                    if (Io.PathIsDirectory(transaction, _library.HotSwapDirectory)) {
+                        Io.RecursivelyDeleteDirectory(transaction, _library.HotSwapDirectory, false);
                     }
                 } catch (Io.IoException ioe) {
                     Lumberjack.Log(Lumberjack.Severity.Debug, $"Unable to clobber hot-swap directory.  Continuing...\n{ioe}");
@@ -462,7 +462,7 @@ namespace Daybreak.SELDEREXLibraryService.Libraries
 
             try {
                 // Only one archive is passed, so First is that archive's package.
-                packageManifest = LibrarianOperation.ExtractPackages<ZipManifest>(transaction, new List<SignedFile> { zip }, widgetLibrary.TempDirectory).First();
+                packageManifest = LibrarianOperation.ExtractPackages<ZipManifest>(transaction, new List<SignedFile> { zip }, _library.TempDirectory).First();
             } catch (LibrarianException le) {
                 Lumberjack.Log(Lumberjack.Severity.Error, $"Error starting installation!\n{le}");
                 return le.Error;
@@ -470,7 +470,7 @@ namespace Daybreak.SELDEREXLibraryService.Libraries
 
             // Determine if this is a hot-swap or an upgrade.
             CommonManifest installedManifest = null;
-            if (widgetLibrary.IsPackageInstalled(transaction, packageManifest.Manifest.CanonicalName)) {
+            if (_library.IsPackageInstalled(transaction, packageManifest.Manifest.CanonicalName)) {
                 installedManifest =
                     GetInstalledLibraryPackage(transaction, packageManifest.Manifest.CanonicalName);
                 Lumberjack.Log(Lumberjack.Severity.Debug,
@@ -478,25 +478,25 @@ namespace Daybreak.SELDEREXLibraryService.Libraries
             }
 
             // Determine the library type
-            if (packageManifest.Manifest.PackageType == PackageKind.CoreApp && widgetLibrary.IsAppLibrary) {
+            if (packageManifest.Manifest.PackageType == PackageKind.CoreApp && _library.IsAppLibrary) {
                 Lumberjack.Log(Lumberjack.Severity.Error, "Can't install core packages to app libraries!");
                 return Error.ErrorInvalidLibraryType;
             }
 
-            if (!widgetLibrary.IsAppLibrary && packageManifest.Manifest.PackageType != PackageKind.CoreApp) {
+            if (!_library.IsAppLibrary && packageManifest.Manifest.PackageType != PackageKind.CoreApp) {
                 Lumberjack.Log(Lumberjack.Severity.Error, "Only core packages can be installed to the core library!");
                 return Error.ErrorInvalidLibraryType;
             }
 
-            var targetInstallDirectoryPath = widgetLibrary.InstallDirectoryForPackage(packageManifest.Manifest);
+            var targetInstallDirectoryPath = _library.InstallDirectoryForPackage(packageManifest.Manifest);
 
             // Hot-swap
             // Don't hot-swap the main library
-            if (!widgetLibrary.IsAppLibrary &&
+            if (!_library.IsAppLibrary &&
                 installedManifest != null) {
                 Lumberjack.Log(Lumberjack.Severity.Debug,
                     $"Attempting to hot-swap '{installedManifest.CanonicalName}'.  Stand by...");
-                var hotSwapDir = Path.Combine(widgetLibrary.HotSwapDirectory,
+                var hotSwapDir = Path.Combine(_library.HotSwapDirectory,
                     $"{installedManifest.CanonicalName}-{Guid.NewGuid():D}");
                 if (!PackageOperation.Hotswap(transaction, installedManifest, targetInstallDirectoryPath, hotSwapDir)) {
                     Lumberjack.Log(Lumberjack.Severity.Error, "Error starting hot-swap.");
@@ -525,20 +525,20 @@ namespace Daybreak.SELDEREXLibraryService.Libraries
             // Install manifest
             if (!PackageOperation.WriteManifest(transaction,
                 appManifest,
-                widgetLibrary.InstallPathForPackageManifest(appManifest.CanonicalName), false)) {
+                _library.InstallPathForPackageManifest(appManifest.CanonicalName), false)) {
                 Lumberjack.Log(Lumberjack.Severity.Error, "Error creating manifest file.");
                 return Error.ErrorInstallingPackageManifest;
             }
 
             if (!PackageOperation.WriteManifest(transaction,
-                appManifest, widgetLibrary.InstallPathForPackageMiniManifest(appManifest.CanonicalName), true)) {
+                appManifest, _library.InstallPathForPackageMiniManifest(appManifest.CanonicalName), true)) {
                 Lumberjack.Log(Lumberjack.Severity.Error, "Error creating mini-manifest file.");
                 return Error.ErrorInstallingPackageManifest;
             }
 
             // Clean up
             try {
-                Io.RecursivelyDeleteDirectory(transaction, widgetLibrary.TempDirectory, false);
+                Io.RecursivelyDeleteDirectory(transaction, _library.TempDirectory, false);
             } catch (Io.IoException ioe) {
                 Lumberjack.Log(Lumberjack.Severity.Error, $"Error cleaning up.\n{ioe}");
             }
@@ -557,7 +557,7 @@ namespace Daybreak.SELDEREXLibraryService.Libraries
 
             try {
                 packageManifests = TxF.PerformBlockInTransaction(transaction => 
-                    LibrarianOperation.ExtractPackages<ChunkedManifest>(transaction, zips, widgetLibrary.TempDirectory)
+                    LibrarianOperation.ExtractPackages<ChunkedManifest>(transaction, zips, _library.TempDirectory)
                         .Select(info => info.Manifest).ToList()
                 );
             } catch (LibrarianException e) {
@@ -579,7 +579,7 @@ namespace Daybreak.SELDEREXLibraryService.Libraries
                 // but we use the installed manifest for metadata and backup purposes,
                 // and when staging, we do not write it to the main library.
                 CommonManifest installedManifest = null;
-                if (widgetLibrary.IsPackageInstalled(null, manifest.CanonicalName)) {
+                if (_library.IsPackageInstalled(null, manifest.CanonicalName)) {
                     installedManifest =
                         GetInstalledLibraryPackage(null, manifest.CanonicalName);
                     Lumberjack.Log(Lumberjack.Severity.Debug,
@@ -594,9 +594,9 @@ namespace Daybreak.SELDEREXLibraryService.Libraries
                     manifest.CanonicalName,
                     installedManifest,
                     packageInstaller,
-                    Path.Combine(widgetLibrary.StagingDirectory, manifest.CanonicalName),
-                    widgetLibrary.InstallDirectoryForPackage(manifest),
-                    Path.Combine(widgetLibrary.TempDirectory, manifest.CanonicalName),
+                    Path.Combine(_library.StagingDirectory, manifest.CanonicalName),
+                    _library.InstallDirectoryForPackage(manifest),
+                    Path.Combine(_library.TempDirectory, manifest.CanonicalName),
                     updater,
                     chunkDownloader,
                     oafCancellationHandler,
@@ -606,11 +606,11 @@ namespace Daybreak.SELDEREXLibraryService.Libraries
                 }
 
                 // This local function captures the loop's manifest, so each call stages that
-                // package's manifest. The true flag passed below marks the staged form.
+                // package's manifest in full, as CoreUpgradeChunkedFinish reads it back.
                 bool ManifestStagingCallback(IntPtr transaction)
                 {
-                    // Write (minified) staged manifest
-                    string stagedPath = widgetLibrary.StagedPathForPackageManifest(manifest.CanonicalName);
+                    // Write staged manifest
+                    string stagedPath = _library.StagedPathForPackageManifest(manifest.CanonicalName);
                     return PackageOperation.WriteManifest(transaction, manifest, stagedPath, false);
                 }
 
@@ -631,7 +631,7 @@ namespace Daybreak.SELDEREXLibraryService.Libraries
         public Error CoreUpgradeChunkedFinish(IntPtr transaction, List<string> packageNames)
         {
             foreach (var packageName in packageNames) {
-                var manifest = widgetLibrary.GetStagedPackage(transaction, packageName);
+                var manifest = _library.GetStagedPackage(transaction, packageName);
                 var packageInstaller = new ChunkedPackageInstaller(new Dictionary<string, Dictionary<string, ChunkedManifest.ChunkedFile>>
                 {
                     [manifest.CanonicalName] = manifest.Files
@@ -641,7 +641,7 @@ namespace Daybreak.SELDEREXLibraryService.Libraries
                 // but we use the installed manifest for metadata and backup purposes,
                 // and when staging, we do not write it to the main library.
                 CommonManifest installedManifest = null;
-                if (widgetLibrary.IsPackageInstalled(null, manifest.CanonicalName)) {
+                if (_library.IsPackageInstalled(null, manifest.CanonicalName)) {
                     installedManifest =
                         GetInstalledLibraryPackage(null, manifest.CanonicalName);
                     Lumberjack.Log(Lumberjack.Severity.Debug,
@@ -653,21 +653,21 @@ namespace Daybreak.SELDEREXLibraryService.Libraries
                     manifest.CanonicalName,
                     installedManifest,
                     packageInstaller,
-                    Path.Combine(widgetLibrary.StagingDirectory, manifest.CanonicalName),
-                    widgetLibrary.InstallDirectoryForPackage(manifest),
-                    Path.Combine(widgetLibrary.TempDirectory, manifest.CanonicalName),
+                    Path.Combine(_library.StagingDirectory, manifest.CanonicalName),
+                    _library.InstallDirectoryForPackage(manifest),
+                    Path.Combine(_library.TempDirectory, manifest.CanonicalName),
                     null, null, null, transaction, true);
                 if (installError != Error.Success) {
                     return installError;
                 }
 
                 Lumberjack.Log(Lumberjack.Severity.Debug, $"Hot-swapping '{manifest.CanonicalName}'. ");
-                var hotSwapDir = Path.Combine(widgetLibrary.HotSwapDirectory,
+                var hotSwapDir = Path.Combine(_library.HotSwapDirectory,
                     $"{manifest.CanonicalName}-{Guid.NewGuid():D}");
                 try {
                     // Files in use are moved aside before the staged files replace them.
                     packageInstaller.HotSwapNonWholeFiles(transaction,
-                        widgetLibrary.InstallDirectoryForPackage(manifest), hotSwapDir);
+                        _library.InstallDirectoryForPackage(manifest), hotSwapDir);
                 } catch (Io.IoException ioe) {
                     Lumberjack.Log(Lumberjack.Severity.Error, $"Error hot-swapping: {ioe}");
                     return Error.ErrorStartingHotSwap;
@@ -675,20 +675,20 @@ namespace Daybreak.SELDEREXLibraryService.Libraries
                    
                 // Finish install
                 installError = PackageOperation.FinishChunkedPackageInstall(packageInstaller, installedManifest,
-                    Path.Combine(widgetLibrary.StagingDirectory, manifest.CanonicalName),
-                    widgetLibrary.InstallDirectoryForPackage(manifest), null, null,
+                    Path.Combine(_library.StagingDirectory, manifest.CanonicalName),
+                    _library.InstallDirectoryForPackage(manifest), null, null,
                     tx => FinishInstall(tx, manifest), transaction, true);
                 // Stale file cleanup
                 if (installedManifest != null && installError == Error.Success) {
                     PackageOperation.DeleteStaleFiles(transaction, manifest, installedManifest,
-                        widgetLibrary.InstallDirectoryForPackage(manifest));
+                        _library.InstallDirectoryForPackage(manifest));
                 }
                 if (installError != Error.Success) {
                     return installError;
                 }
 
                 // Delete staged manifest
-                var stagedPath = widgetLibrary.StagedPathForPackageManifest(manifest.CanonicalName);
+                var stagedPath = _library.StagedPathForPackageManifest(manifest.CanonicalName);
                 try {
                     // Failing to delete the staged manifest only logs a warning. A leftover one
                     // does not undo the install.
@@ -708,8 +708,8 @@ namespace Daybreak.SELDEREXLibraryService.Libraries
         private void ClobberHotSwapDirectory(IntPtr? transaction)
         {
             try {
-                if (Io.PathIsDirectory(transaction, widgetLibrary.HotSwapDirectory)) {
-                    Io.RecursivelyDeleteDirectory(transaction, widgetLibrary.HotSwapDirectory, true);
+                if (Io.PathIsDirectory(transaction, _library.HotSwapDirectory)) {
+                    Io.RecursivelyDeleteDirectory(transaction, _library.HotSwapDirectory, true);
                 }
             } catch (Io.IoException ioe) {
                 Lumberjack.Log(Lumberjack.Severity.Debug, $"Unable to clobber hot-swap directory.  Continuing...\n{ioe}");
@@ -724,7 +724,7 @@ namespace Daybreak.SELDEREXLibraryService.Libraries
         /// <returns>Error code from operation.</returns>
         public Error VerifyPackage(IntPtr transaction, string packageName)
         {
-            string manifestFilePath = widgetLibrary.InstallPathForPackageManifest(packageName);
+            string manifestFilePath = _library.InstallPathForPackageManifest(packageName);
 
             CommonManifest manifest;
             try {
@@ -737,7 +737,7 @@ namespace Daybreak.SELDEREXLibraryService.Libraries
                 return Error.ErrorInvalidManifest;
             }
 
-            var installDirectory = widgetLibrary.InstallDirectoryForPackage(manifest);
+            var installDirectory = _library.InstallDirectoryForPackage(manifest);
             if (!PackageOperation.Verify(transaction, manifest, installDirectory, null)) {
                 Lumberjack.Log(Lumberjack.Severity.Error, "Invalid package.");
                 return Error.ErrorInvalidPackage;
@@ -750,9 +750,9 @@ namespace Daybreak.SELDEREXLibraryService.Libraries
         {
             Lumberjack.Log(Lumberjack.Severity.Debug, $"Verifying redistributable '{redistributable.FilePath}' against signature '{redistributable.SignaturePath}'.");
 
-            var redistributableTarget = Path.Combine(widgetLibrary.RedistDirectory,
+            var redistributableTarget = Path.Combine(_library.RedistDirectory,
                 Path.GetFileName(redistributable.FilePath));
-            var redistributableSignatureTarget = Path.Combine(widgetLibrary.RedistDirectory,
+            var redistributableSignatureTarget = Path.Combine(_library.RedistDirectory,
                 Path.GetFileName(redistributable.SignaturePath));
 
             // put files in the correct place
@@ -807,7 +807,7 @@ namespace Daybreak.SELDEREXLibraryService.Libraries
         /// </summary>
         public Error VerifyAndMoveRedistributables(IntPtr transaction, List<SignedFile> redistributables)
         {
-            if (widgetLibrary.IsAppLibrary) {
+            if (_library.IsAppLibrary) {
                 Lumberjack.Log(Lumberjack.Severity.Error, "Invalid library type for this operation!");
                 return Error.ErrorInvalidLibraryType;
             }
@@ -901,11 +901,11 @@ namespace Daybreak.SELDEREXLibraryService.Libraries
             manifest.IsCoreDeprecated = false;
             manifest.ManifestVersion = ManifestKind.Zip;
 
-            var apkPath = targetManifest.LaunchFile;
-            var appDirectoryPath = widgetLibrary.InstallDirectoryForPackage(manifest);
+            var launchFilePath = targetManifest.LaunchFile;
+            var appDirectoryPath = _library.InstallDirectoryForPackage(manifest);
             var originalFilePath = Path.Combine(appDirectoryPath, Library.Models.AssetPackManifest.OriginalFileName);
             var originalSquareCoverPath = Path.Combine(appDirectoryPath, Library.Models.AssetPackManifest.CoverSquareFilename);
-            var iconFilename = Path.Combine(appDirectoryPath, Library.Models.AssetPackManifest.IconFileName);
+            var iconPath = Path.Combine(appDirectoryPath, Library.Models.AssetPackManifest.IconFileName);
             var fanartPath = Path.Combine(appDirectoryPath, Library.Models.AssetPackManifest.CoverLandscapeFileName);
             var cardBackgroundPath = Path.Combine(appDirectoryPath, Library.Models.AssetPackManifest.SmallLandscapeFileName);
             var logoTransparentPath = Path.Combine(appDirectoryPath, Library.Models.AssetPackManifest.LogoTransparentFileName);
@@ -915,7 +915,7 @@ namespace Daybreak.SELDEREXLibraryService.Libraries
             try {
                 // All bitmaps are produced before anything is written, so a generation failure
                 // leaves no partial pack on disk.
-                iconographer = new Iconographer(apkPath);
+                iconographer = new Iconographer(launchFilePath);
                 originalIcon = iconographer.OriginalIcon;
                 originalSquareCover = iconographer.CoverSquareImage;
                 iconImage = iconographer.IconImage;
@@ -931,7 +931,7 @@ namespace Daybreak.SELDEREXLibraryService.Libraries
                 Io.RecursivelyCreateDirectory(transaction, appDirectoryPath);
                 Io.WriteBitmap(transaction, originalFilePath, originalIcon, ImageFormat.Jpeg);
                 Io.WriteBitmap(transaction, originalSquareCoverPath, originalSquareCover, ImageFormat.Jpeg);
-                Io.WriteBitmap(transaction, iconFilename, iconImage, ImageFormat.Jpeg);
+                Io.WriteBitmap(transaction, iconPath, iconImage, ImageFormat.Jpeg);
                 Io.WriteBitmap(transaction, fanartPath, fanartImage, ImageFormat.Jpeg);
                 Io.WriteBitmap(transaction, cardBackgroundPath, cardBackgroundImage, ImageFormat.Jpeg);
                 // The transparent logo is written as PNG so its transparency is kept. The other
@@ -948,26 +948,26 @@ namespace Daybreak.SELDEREXLibraryService.Libraries
 
             // Hashes are computed from the files as written, so verification matches what is
             // actually on disk.
-            var original= Crypto.ComputeHash(transaction, originalFilePath);
-            var fourbyThree = Crypto.ComputeHash(transaction, originalSquareCoverPath);
-            var square = Crypto.ComputeHash(transaction, iconFilename);
-            var sixteenbyNine = Crypto.ComputeHash(transaction, fanartPath);
-            var whateverbyNineFive = Crypto.ComputeHash(transaction, cardBackgroundPath);
-            var logoTransparentCoverHash = Crypto.ComputeHash(transaction, logoTransparentPath);
+            var originalHash = Crypto.ComputeHash(transaction, originalFilePath);
+            var coverSquareHash = Crypto.ComputeHash(transaction, originalSquareCoverPath);
+            var iconHash = Crypto.ComputeHash(transaction, iconPath);
+            var coverLandscapeHash = Crypto.ComputeHash(transaction, fanartPath);
+            var smallLandscapeHash = Crypto.ComputeHash(transaction, cardBackgroundPath);
+            var logoTransparentHash = Crypto.ComputeHash(transaction, logoTransparentPath);
 
             manifest.Files = new Dictionary<string, string>();
-            manifest.Files[Library.Models.AssetPackManifest.OriginalFileName] = original;
-            manifest.Files[Library.Models.AssetPackManifest.CoverSquareFilename] = fourbyThree;
-            manifest.Files[Library.Models.AssetPackManifest.IconFileName] = square;
-            manifest.Files[Library.Models.AssetPackManifest.CoverLandscapeFileName] = sixteenbyNine;
-            manifest.Files[Library.Models.AssetPackManifest.SmallLandscapeFileName] = whateverbyNineFive;
-            manifest.Files[Library.Models.AssetPackManifest.LogoTransparentFileName] = logoTransparentCoverHash;
+            manifest.Files[Library.Models.AssetPackManifest.OriginalFileName] = originalHash;
+            manifest.Files[Library.Models.AssetPackManifest.CoverSquareFilename] = coverSquareHash;
+            manifest.Files[Library.Models.AssetPackManifest.IconFileName] = iconHash;
+            manifest.Files[Library.Models.AssetPackManifest.CoverLandscapeFileName] = coverLandscapeHash;
+            manifest.Files[Library.Models.AssetPackManifest.SmallLandscapeFileName] = smallLandscapeHash;
+            manifest.Files[Library.Models.AssetPackManifest.LogoTransparentFileName] = logoTransparentHash;
 
             manifest.DominantColor = iconographer.DominantColorHex;
             // Install manifest
             if (!PackageOperation.WriteManifest(transaction,
                 manifest,
-                widgetLibrary.InstallPathForPackageManifest(manifest.CanonicalName), false)) {
+                _library.InstallPathForPackageManifest(manifest.CanonicalName), false)) {
                 Lumberjack.Log(Lumberjack.Severity.Error, "Error creating manifest file.");
                 return Error.ErrorInstallingPackageManifest;
             }

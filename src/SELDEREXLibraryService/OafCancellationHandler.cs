@@ -25,7 +25,7 @@ namespace Daybreak.SELDEREXLibraryService
             this._oafConnector = oafConnector;
 
             // Register our async callback
-            this._oafConnector.RecvPayloadEvents["LIBRARIAN_CANCELLATION_REQUESTED"] += (sent, received, error) =>
+            this._oafConnector.RecvPayloadEvents[LibrarianRecvPayloadTypes.LIBRARIAN_CANCELLATION_REQUESTED] += (sent, received, error) =>
             {
                 var cancellationReason = (RecvLibrarianCancellationRequestData)received.payload;
                 Lumberjack.Log(Lumberjack.Severity.Warning, $"Oaf requested cancellation: '{cancellationReason.reason}'.");

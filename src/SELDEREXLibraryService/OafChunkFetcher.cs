@@ -27,7 +27,7 @@ namespace Daybreak.SELDEREXLibraryService
             this._oafConnector = oafConnector;
 
             // Register our callback
-            this._oafConnector.RecvPayloadEvents["CHUNK_DOWNLOADED"] += (sent, received, error) =>
+            this._oafConnector.RecvPayloadEvents[LibrarianRecvPayloadTypes.CHUNK_DOWNLOADED] += (sent, received, error) =>
             {
                 // The cast assumes this message name always carries chunk data; any other payload
                 // type throws inside the callback.

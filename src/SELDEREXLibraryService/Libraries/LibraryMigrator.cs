@@ -66,7 +66,7 @@ namespace Daybreak.SELDEREXLibraryService.Libraries
                 foreach (var search_library in LibraryStore.ReloadLibraries())
                 {
                     // The core data library is skipped so it never migrates into itself.
-                    if (search_library.Key == "CORE_DATA")
+                    if (search_library.Key == Constants.Library.CoreDataGuid)
                     {
                         continue;
                     }
@@ -168,7 +168,7 @@ namespace Daybreak.SELDEREXLibraryService.Libraries
         {
             // The indexer runs outside the try, so a missing CORE_DATA entry throws to the caller
             // rather than being logged.
-            var old_library = new Daybreak.Library.Library(LibraryStore.Libraries["CORE_DATA"]);
+            var old_library = new Daybreak.Library.Library(LibraryStore.Libraries[Constants.Library.CoreDataGuid]);
             try
             {
                 foreach (var entry in DaybreakIo.EnumerateDirectoryContents(transaction, old_library.ManifestDirectory, "*.json"))

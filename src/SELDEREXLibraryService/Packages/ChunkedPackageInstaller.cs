@@ -232,8 +232,7 @@ namespace Daybreak.SELDEREXLibraryService.Packages {
                 // prefix and the leading separator.
                 string relativePath = localPath.Replace(installDir, "").RemovePrefix("\\");
                 if (!previousManifest.FileNames.Contains(relativePath)) {
-                    if (previousManifest is ChunkedManifest) {
-                        ChunkedManifest previousChunkedManifest = (ChunkedManifest)previousManifest;
+                    if (previousManifest is ChunkedManifest previousChunkedManifest) {
                         bool dlcStale = false;
                         foreach (var pair in previousChunkedManifest.Dlc) {
                             if (pair.Value.FileNames.Contains(relativePath)) {
@@ -294,12 +293,12 @@ namespace Daybreak.SELDEREXLibraryService.Packages {
                 string scanPath = null;
                 string stagedPath = Path.Combine(stagingDir, filename);
                 string installedPath = Path.Combine(installDir, filename);
-                if (Io.PathIsFile(transaction: (IntPtr?) null, path: stagedPath)) {
+                if (Io.PathIsFile(transaction: null, path: stagedPath)) {
                     scanPath = stagedPath;
                     // A quick scan only accepts chunks found at their own segment-aligned offset,
                     // which is much cheaper for files expected to be mostly in place.
                     isQuickScan = quickScanStaging;
-                } else if (Io.PathIsFile(transaction: (IntPtr?) null, path: installedPath)) {
+                } else if (Io.PathIsFile(transaction: null, path: installedPath)) {
                     scanPath = installedPath;
                     isQuickScan = _likelyWholeFiles.Contains(filename);
                 } else {
@@ -310,7 +309,7 @@ namespace Daybreak.SELDEREXLibraryService.Packages {
                 Lumberjack.Log(Lumberjack.Severity.Spam, $"Looking for known chunks in file {scanPath}");
                 SafeFileHandle sf;
                 try {
-                    sf = Io.CreateFile(transaction: (IntPtr?) null, path: scanPath, accessRights: AccessRight.GenericRead,
+                    sf = Io.CreateFile(transaction: null, path: scanPath, accessRights: AccessRight.GenericRead,
                         shareMode: FileShareMode.Read, creationDisposition: FileCreationDisposition.OpenExisting,
                         fileAttribute: FileAttribute.Normal);
                 }
@@ -407,7 +406,7 @@ namespace Daybreak.SELDEREXLibraryService.Packages {
                 var filename = pair.Key;
                 var file = pair.Value;
                 string stagedPath = Path.Combine(stageDir, filename);
-                if (Io.PathIsFile(transaction: (IntPtr?) null, path: stagedPath)) {
+                if (Io.PathIsFile(transaction: null, path: stagedPath)) {
                     /* If it's more than one link it's a hardlink which means it's an unknown file copied from the
                          old installation.  Delete it. */
                     try {
@@ -416,7 +415,7 @@ namespace Daybreak.SELDEREXLibraryService.Packages {
                         // change the old install's file too.
                         if (Io.GetFileLinkCount(stagedPath) > 1) {
                             Lumberjack.Log(Lumberjack.Severity.Spam, $"Deleting hard link: {stagedPath}");
-                            Io.DeleteFile(transaction: (IntPtr?) null, path: stagedPath);
+                            Io.DeleteFile(transaction: null, path: stagedPath);
                             continue;
                         }
                     }
@@ -428,7 +427,7 @@ namespace Daybreak.SELDEREXLibraryService.Packages {
                     // If file already exists in the staging directory, check its size.  If it's the wrong size, fix it.
                     ulong size;
                     try {
-                        size = Io.GetFileSize(transaction: (IntPtr?) null, path: stagedPath);
+                        size = Io.GetFileSize(transaction: null, path: stagedPath);
                     }
                     catch (Io.IoException e) {
                         throw new LibrarianException($"Error getting size for file '{stagedPath}'.",
@@ -441,7 +440,7 @@ namespace Daybreak.SELDEREXLibraryService.Packages {
                         try {
                             // The file is opened as it is, so SetLength keeps the bytes it holds
                             // and only cuts or extends it with zeros.
-                            fh = Io.CreateFile(transaction: (IntPtr?) null, path: stagedPath,
+                            fh = Io.CreateFile(transaction: null, path: stagedPath,
                                 accessRights: AccessRight.GenericWrite, shareMode: FileShareMode.Read,
                                 creationDisposition: FileCreationDisposition.OpenExisting,
                                 fileAttribute: FileAttribute.Normal);
@@ -502,10 +501,10 @@ namespace Daybreak.SELDEREXLibraryService.Packages {
             Chunk[] chunkArray = new Chunk[totalChunks];
             ulong k = 0;
             foreach (var pair in weakToStrongSizeMap) {
-                foreach (var pair2 in pair.Value) {
+                foreach (var strongSize in pair.Value) {
                     chunkArray[k].weakHash = pair.Key;
-                    chunkArray[k].strongHash = pair2.Key;
-                    chunkArray[k].size = pair2.Value;
+                    chunkArray[k].strongHash = strongSize.Key;
+                    chunkArray[k].size = strongSize.Value;
                     ++k;
                 }
             }
@@ -536,9 +535,6 @@ namespace Daybreak.SELDEREXLibraryService.Packages {
         /// </summary>
         /// <returns>canonicalName->{chunkHash->[segmentIndex, compressedSize]}</returns>
         private Dictionary<string, Dictionary<string, List<ulong>>> GetMissingSegments() {
-            // Despite its name, this tracks the largest missing segment index, and the value is
-            // never returned.
-            ulong maxChunkSize = 0;
             Dictionary<string, Dictionary<string, List<ulong>>> segments =
                 new Dictionary<string, Dictionary<string, List<ulong>>>();
             foreach (KeyValuePair<string, Dictionary<string, ChunkedFile>> canonicalName in FilesByCanonicalName) {
@@ -551,7 +547,6 @@ namespace Daybreak.SELDEREXLibraryService.Packages {
                         if (!_foundChunks.ContainsKey(segment.StrongHash)) {
                             segments[canonicalName.Key][segment.StrongHash] =
                                 new List<ulong> {offset, segment.CompressedSize};
-                            maxChunkSize = Math.Max(offset, maxChunkSize);
                         }
 
                         offset++;
@@ -630,7 +625,7 @@ namespace Daybreak.SELDEREXLibraryService.Packages {
                         Lumberjack.Log(Lumberjack.Severity.Spam,
                             $"Hardlinking {existingPath} to {newPath}");
                         try {
-                            Io.CreateHardLink((IntPtr?) null, newPath, existingPath);
+                            Io.CreateHardLink(null, newPath, existingPath);
                         }
                         catch (Io.IoException e) {
                             throw new LibrarianException(
@@ -642,12 +637,12 @@ namespace Daybreak.SELDEREXLibraryService.Packages {
                     continue;
                 }
 
-                if (Io.PathIsFile(transaction: (IntPtr?) null, path: newPath)) {
+                if (Io.PathIsFile(transaction: null, path: newPath)) {
                     Lumberjack.Log(Lumberjack.Severity.Spam, $"File {filename} already exists");
                 } else {
                     string directory = Io.GetDirectoryName(newPath);
                     try {
-                        Io.RecursivelyCreateDirectory(transaction: (IntPtr?) null, path: directory);
+                        Io.RecursivelyCreateDirectory(transaction: null, path: directory);
                     }
                     catch (Exception e) {
                         throw new LibrarianException($"Unable to create directory '{directory}'",
@@ -657,7 +652,7 @@ namespace Daybreak.SELDEREXLibraryService.Packages {
 
                 SafeFileHandle fileHnd = null;
                 try {
-                    fileHnd = Io.CreateFile(transaction: (IntPtr?) null, path: newPath,
+                    fileHnd = Io.CreateFile(transaction: null, path: newPath,
                         accessRights: AccessRight.GenericRead | AccessRight.GenericWrite,
                         shareMode: FileShareMode.Read | FileShareMode.Write,
                         creationDisposition: FileCreationDisposition.OpenAlways,
@@ -674,28 +669,28 @@ namespace Daybreak.SELDEREXLibraryService.Packages {
                             // Set the length of the file to the given size
                             fs.SetLength((long) file.FileSize);
                             int index = 0;
-                            foreach (ChunkedSegment f in file.Segments) {
+                            foreach (ChunkedSegment segment in file.Segments) {
                                 token.ThrowIfCancellationRequested();
                                 long offset = index * (long) file.SegmentSize;
                                 // Bytes that were verified as already at this offset in this same
                                 // file need no copy.
                                 if (exactChunks.Contains(new Tuple<string, ulong>(filename, (ulong) offset))) {
-                                    Lumberjack.Log(Lumberjack.Severity.Spam, $"Segment {f.StrongHash} is already in the correct place in {filename}");
+                                    Lumberjack.Log(Lumberjack.Severity.Spam, $"Segment {segment.StrongHash} is already in the correct place in {filename}");
                                     ++index;
                                     continue;
                                 }
                                 // Copy the required size of data from the existing file.
-                                if (!_foundChunks.ContainsKey(f.StrongHash)) {
+                                if (!_foundChunks.ContainsKey(segment.StrongHash)) {
                                     ++index;
                                     continue;
                                 }
 
-                                Tuple<string, ulong> foundChunk = _foundChunks[f.StrongHash];
+                                Tuple<string, ulong> foundChunk = _foundChunks[segment.StrongHash];
                                 Lumberjack.Log(Lumberjack.Severity.Spam,
-                                    $"Copying segment {f.StrongHash} {file.SegmentSize} bytes from {foundChunk.Item1}:{foundChunk.Item2} to {newPath}:{offset}");
+                                    $"Copying segment {segment.StrongHash} {file.SegmentSize} bytes from {foundChunk.Item1}:{foundChunk.Item2} to {newPath}:{offset}");
                                 SafeFileHandle sf;
                                 try {
-                                    sf = Io.CreateFile(transaction: (IntPtr?) null, path: foundChunk.Item1,
+                                    sf = Io.CreateFile(transaction: null, path: foundChunk.Item1,
                                         accessRights: AccessRight.GenericRead,
                                         shareMode: FileShareMode.Read | FileShareMode.Write,
                                         creationDisposition: FileCreationDisposition.OpenExisting,
@@ -711,7 +706,7 @@ namespace Daybreak.SELDEREXLibraryService.Packages {
                                     using (FileStream sfs = new FileStream(sf, FileAccess.Read)) {
                                         sfs.Seek((long) foundChunk.Item2, SeekOrigin.Begin);
                                         fs.Seek(offset, SeekOrigin.Begin);
-                                        sfs.CopyNumberOfBytesTo(fs, (int) f.UncompressedSize);
+                                        sfs.CopyNumberOfBytesTo(fs, (int) segment.UncompressedSize);
                                     }
                                 }
 
@@ -774,20 +769,19 @@ namespace Daybreak.SELDEREXLibraryService.Packages {
                 while (neededChunks.Count > 0) {
                     // Blocks until a path arrives. Cancellation throws OperationCanceledException out
                     // of the loop, and the finally below closes the open file streams.
-                    string f = _segmentQueue.Take(cancelToken);
-                    // The file name, lower-cased, is the chunk's strong hash, despite the variable
-                    // name.
-                    var weak = Path.GetFileName(f).ToLower();
-                    var segmentInfo = FindByStrongHash(weak);
+                    string segmentPath = _segmentQueue.Take(cancelToken);
+                    // The file name, lower-cased, is the chunk's strong hash.
+                    var strongHash = Path.GetFileName(segmentPath).ToLower();
+                    var segmentInfo = FindByStrongHash(strongHash);
                     if (segmentInfo == null) {
                         Lumberjack.Log(Lumberjack.Severity.Error,
-                            $"We received segment '{weak}' which we know nothing about");
+                            $"We received segment '{strongHash}' which we know nothing about");
                         continue;
                     }
 
                     // Removed before decoding. A failed chunk that is retried is no longer counted
                     // here, so the loop can end without it unless it is queued again.
-                    neededChunks.Remove(weak);
+                    neededChunks.Remove(strongHash);
                     if (uncompressedBufferLength < (long) segmentInfo.UncompressedSize) {
                         uncompressedBuffer = new byte[segmentInfo.UncompressedSize];
                         uncompressedBufferLength = (long) segmentInfo.UncompressedSize;
@@ -795,7 +789,7 @@ namespace Daybreak.SELDEREXLibraryService.Packages {
 
                     try {
                         using (FileStream fs = new FileStream(
-                            Io.CreateFile(transaction: null, path: f, accessRights: AccessRight.GenericRead,
+                            Io.CreateFile(transaction: null, path: segmentPath, accessRights: AccessRight.GenericRead,
                                 shareMode: FileShareMode.Read, creationDisposition: FileCreationDisposition.OpenExisting,
                                 fileAttribute: FileAttribute.Normal), FileAccess.Read)) {
                             if (compressedBufferLength < fs.Length) {
@@ -805,7 +799,7 @@ namespace Daybreak.SELDEREXLibraryService.Packages {
                                 // chunks.
                                 if (fs.Length > 1024 && fs.Length > 2 * (long) segmentInfo.UncompressedSize) {
                                     throw new LibrarianException(
-                                        $"Compressed chunk {weak} impossibly large.",
+                                        $"Compressed chunk {strongHash} impossibly large.",
                                         Error.ErrorDeflatingSegment);
                                 }
 
@@ -840,8 +834,8 @@ namespace Daybreak.SELDEREXLibraryService.Packages {
                         }
                     }
                     catch (Exception e) {
-                        Lumberjack.Log(Lumberjack.Severity.Error, $"Error deflating '{f}'.{Environment.NewLine}{e}");
-                        if (!AttemptSegmentRetry(weak)) {
+                        Lumberjack.Log(Lumberjack.Severity.Error, $"Error deflating '{segmentPath}'.{Environment.NewLine}{e}");
+                        if (!AttemptSegmentRetry(strongHash)) {
                             return Error.ErrorDeflatingSegment;
                         }
 
@@ -850,29 +844,29 @@ namespace Daybreak.SELDEREXLibraryService.Packages {
 
                     if (deleteSegmentFiles) {
                         try {
-                            Io.DeleteFile(transaction: null, path: f);
+                            Io.DeleteFile(transaction: null, path: segmentPath);
                         }
                         catch (Exception e) {
                             Lumberjack.Log(Lumberjack.Severity.Error,
-                                $"Unable to delete segment file '{f}'.\n{e}");
+                                $"Unable to delete segment file '{segmentPath}'.\n{e}");
                         }
                     }
 
                     // The check covers only the first UncompressedSize bytes, because the buffer is
                     // reused and may be larger.
                     string hash = Crypto.ComputeHash(uncompressedBuffer, (int) segmentInfo.UncompressedSize);
-                    if (hash != weak) {
-                        Lumberjack.Log(Lumberjack.Severity.Error, $"Segment '{weak}' doesn't match its SHA256");
-                        if (!AttemptSegmentRetry(weak)) {
+                    if (hash != strongHash) {
+                        Lumberjack.Log(Lumberjack.Severity.Error, $"Segment '{strongHash}' doesn't match its SHA256");
+                        if (!AttemptSegmentRetry(strongHash)) {
                             return Error.ErrorValidatingSegment;
                         }
                     } else {
-                        foreach (Tuple<string, ulong> segmentFilenameOffset in GetSegmentLocations(weak)) {
+                        foreach (Tuple<string, ulong> segmentFilenameOffset in GetSegmentLocations(strongHash)) {
                             var filename = segmentFilenameOffset.Item1;
                             var unpackedOffset = segmentFilenameOffset.Item2;
                             string path = Path.Combine(destDir, filename);
                             Lumberjack.Log(Lumberjack.Severity.Spam,
-                                $"Writing segment '{weak}' to {path} offset {unpackedOffset}");
+                                $"Writing segment '{strongHash}' to {path} offset {unpackedOffset}");
                             // This count goes down for every location, before the write. It reaches
                             // zero just as the last segment of that file is written.
                             outstandingFileSegments[filename]--;
@@ -926,7 +920,7 @@ namespace Daybreak.SELDEREXLibraryService.Packages {
                                 ChunkedProgressUpdater.InstallStep.Composing);
                         }
 
-                        MarkChunkDone(weak);
+                        MarkChunkDone(strongHash);
                     }
                 }
             } finally {

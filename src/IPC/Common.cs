@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using Daybreak.IPC;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -62,8 +61,7 @@ namespace Daybreak.IPC
         {
             // Reading returns the raw JToken rather than a typed object, so decoding into a
             // specific type happens in ProcessSegment.
-            var t = JToken.Load(reader);
-            return t;
+            return JToken.Load(reader);
         }
 
         public override bool CanConvert(Type objectType)

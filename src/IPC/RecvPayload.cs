@@ -1,6 +1,5 @@
 #region
 
-using Daybreak.IPC;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

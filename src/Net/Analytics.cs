@@ -61,7 +61,7 @@ namespace Daybreak.Net
                 var display_name = UserPrincipal.Current.DisplayName;
                 if (display_name != null && display_name.Length > 3)
                 {
-                    substitutions[UserPrincipal.Current.DisplayName] = "<DisplayName>";
+                    substitutions[display_name] = "<DisplayName>";
                 }
             }
             catch (Exception exception)

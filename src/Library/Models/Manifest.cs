@@ -161,8 +161,7 @@ namespace Daybreak.Library.Models
             var fixedDict = new Dictionary<string, T>();
             foreach (var kvp in dictionary)
             {
-                var k = kvp.Key.Replace("/", @"\");
-                fixedDict[k] = dictionary[kvp.Key];
+                fixedDict[kvp.Key.Replace("/", @"\")] = kvp.Value;
             }
 
             return fixedDict;

@@ -187,7 +187,7 @@ namespace Daybreak.SELDEREXLibraryService.Libraries
             string hash;
             try
             {
-                hash = Crypto.ComputeHash(transaction, filename, (Action<long, long>) null);
+                hash = Crypto.ComputeHash(transaction, filename);
             }
             catch (Exception ex)
             {
